@@ -4,14 +4,8 @@ using Kingdee.BOS.Cache;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.DynamicForm.PlugIn;
-using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
-using Kingdee.BOS.Core.FormOperationBusiness;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.BOS.Core.OperationResult;
-using Kingdee.BOS.Core.Permission;
 using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Log;
@@ -24,9 +18,6 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.BD.BarCode.Contracts;
 using Kingdee.K3.BD.BarCode.Core;
 using Kingdee.K3.BD.BarCode.ServiceHelper;
-using Kingdee.K3.BD.BarCode.ServiceHelper.Parameter;
-using Kingdee.K3.BD.BarCode.ServiceHelper.Share;
-using Kingdee.K3.BD.BarCode.ServiceHelper.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -749,8 +740,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// <returns></returns>
         public bool UpdateDefFormToRule(Context ctx, Dictionary<int, List<string>> dBilllList)
         {
-            // Intended to clear FISCHECK on the listed bills for each rule, using one MERGE
-            // statement per rule with numbered parameters.
+            // Clears FISCHECK on the listed bills for each rule, using one MERGE statement per
+            // rule with numbered parameters.
             bool isSuccess = true;
             List<int> lRuleIds = new List<int>();
             lRuleIds = dBilllList.Select(p => p.Key).ToList();
@@ -762,11 +753,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             {
                 sbSql.Append(GetUpdateSql(ruleId, dBilllList, index));
                 list.Add(new SqlParam("@FID" + index.ToString(), KDDbType.Int32, ruleId));
-                list.Add(new SqlParam("@FBILLID" + index.ToString(), KDDbType.udt_varchartable, dBilllList.Distinct().ToArray()));
+                list.Add(new SqlParam("@FBILLID" + index.ToString(), KDDbType.udt_varchartable, dBilllList[ruleId].Distinct().ToArray()));
                 index++;
             }           
 
-            DBUtils.Execute(ctx, sbSql.ToString());
+            DBUtils.Execute(ctx, sbSql.ToString(), list);
             return isSuccess;
         }
 
@@ -775,9 +766,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             string strSql = string.Format(@"
             MERGE INTO T_BD_BARCODERULETOBILL IT
             USING (SELECT FENTRYID FROM T_BD_BARCODERULETOBILL T
-		            INNER JOIN table(fn_StrSplit({0},',',1)) T1 ON T.FBILLID = T1.FID
-		            WHERE FID = {1})IT2
-            ON (IT.FENTRYID = IT2.FENTRYID)
+		            INNER JOIN table(fn_StrSplit({0},',',2)) T1 ON T.FBILLID = T1.FID
+		            WHERE T.FID = {1})IT2
+            ON (IT.FENTRYID = IT2.FENTRYID) WHEN MATCHED
             THEN UPDATE
             SET IT.FISCHECK = '0' ;
             ", "@FBILLID" + index.ToString(), "@FID" + index.ToString());

@@ -6,7 +6,6 @@ using System.Text;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.TypeConvert;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.BD.BarCode.Contracts;
@@ -220,7 +219,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             // IP stays as it is.
             if (lId == -1)
             {
-                IDBService dbService = ServiceHelper.GetService<IDBService>();
+                IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
                 IEnumerable<long> ids = dbService.GetSequenceInt64(ctx, "T_BD_BARCODEPRINTADDRESS", 1);
                 long iD = ids.FirstOrDefault<long>();
                 sql = string.Format("insert into T_BD_BARCODEPRINTADDRESS(FID,FUSERID,FORGID,FPRINTADDRESS,FIP) values ({0},{1},{2},@FPRINTADDRESS,@FIP);", iD, userId, orgId);

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Kingdee.BOS;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
