@@ -97,7 +97,7 @@ namespace Kingdee.BOS.Orm
                 {
                     obj[field.PropertyName + "_Text"] = Convert.ToString(row[field.FieldName + "_TEXT"]);
                 }
-                if (depth > 0 && !IsEmptyId(refId))
+                if (depth > 0 && !IsEmptyId(refId) && reference.LookUp.FormId != null)
                 {
                     obj[field.PropertyName] = Load(ctx, new[] { refId }, reference.RefFormDynamicObjectType, depth - 1).FirstOrDefault();
                 }
@@ -156,7 +156,7 @@ namespace Kingdee.BOS.Orm
                 foreach (ComplexProperty property in type.Properties.OfType<ComplexProperty>())
                 {
                     object refId = type.Properties.Contains(property.Name + "_Id") ? obj[property.Name + "_Id"] : null;
-                    if (!IsEmptyId(refId))
+                    if (!IsEmptyId(refId) && property.ComplexPropertyType.Name != null)
                     {
                         obj[property.Name] = Load(ctx, new[] { refId }, MetadataStore.Resolve(property.ComplexPropertyType)).FirstOrDefault();
                     }
@@ -240,8 +240,10 @@ namespace Kingdee.BOS.Orm
             if (DBUtils.Execute(ctx, string.Format("UPDATE {0} SET {1} WHERE {2} = @p0", entity.TableName,
                 string.Join(",", names.Select((n, i) => n + " = @p" + i)), entity.PrimaryKey), paras) == 0)
             {
-                DBUtils.Execute(ctx, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", names),
-                    string.Join(",", names.Select((n, i) => "@p" + i))), paras);
+                // A new row takes the table's defaults where the object holds no value.
+                List<int> set = Enumerable.Range(0, names.Count).Where(i => values[names[i]] != null).ToList();
+                DBUtils.Execute(ctx, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", set.Select(i => names[i])),
+                    string.Join(",", set.Select(i => "@p" + i))), paras);
             }
             foreach (Entity child in info.Entities.Where(e => e.Parent == entity))
             {
