@@ -152,8 +152,18 @@ namespace Kingdee.BOS.App.Data
                 DataSet set = new DataSet();
                 using (IDataReader reader = c.ExecuteReader())
                 {
+                    // Filled row by row: DataTable.Load would merge rows that share a key column.
                     DataTable table = new DataTable();
-                    table.Load(reader);
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        table.Columns.Add(reader.GetName(i), typeof(object));
+                    }
+                    while (reader.Read())
+                    {
+                        object[] values = new object[reader.FieldCount];
+                        reader.GetValues(values);
+                        table.Rows.Add(values);
+                    }
                     set.Tables.Add(table);
                 }
                 return set;

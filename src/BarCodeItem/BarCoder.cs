@@ -353,9 +353,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             strSQL.AppendLine("FROM T_BD_BARCODERULEENTRY TRE LEFT JOIN T_BD_BARCODERULE TR ON TRE.FID = TR.FID");
             strSQL.AppendLine("INNER JOIN T_BD_BARCODEITEM TI ON TRE.FBARCODEPROPERTYID = TI.FID");
             strSQL.AppendLine("LEFT JOIN T_BD_BARCODEITEMFORMAT TIF ON TRE.FFORMAT = TIF.FID");
-            strSQL.AppendFormat("WHERE TR.FID = {0}", ruleId); //ruleId
+            strSQL.AppendFormat("WHERE TR.FID = {0} ", ruleId); //ruleId
             // Only entry rows flagged as coding items (FCODEITEM = '1') are loaded, in FSEQ order.
-            strSQL.AppendFormat("AND TRE.FCODEITEM = '1'");
+            strSQL.AppendFormat("AND TRE.FCODEITEM = '1' ");
             strSQL.AppendLine("ORDER BY TRE.FSEQ");
 
             DataTable dt = DBUtils.ExecuteDataSet(_context, strSQL.ToString()).Tables[0];
@@ -1476,7 +1476,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     }
                 }
 
-                StringBuilder strSql = new StringBuilder( $"insert into T_BD_BARCODEMAIN({strFieldNames}) values({strValue})");
+                StringBuilder strSql = new StringBuilder( $"insert into T_BD_BARCODEMAIN({strFieldNames}) values({strValue});");
 
                 // A barcode already queued keeps its first statement, so codes repeated within one
                 // run are inserted once.
