@@ -1,7 +1,15 @@
 using System;
 using System.IO;
+using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Orm;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.BarCode.Contracts;
+using Kingdee.K3.BD.BarCode.Core;
 
 namespace Kingdee.K3.BD.BarCode.Example
 {
@@ -22,6 +30,15 @@ namespace Kingdee.K3.BD.BarCode.Example
             Context ctx = new Context { DBId = path, UserId = 100 };
             ctx.CurrentOrganizationInfo.ID = 1;
             Console.WriteLine("Database " + ctx.DBId + ", organisation " + ctx.CurrentOrganizationInfo.ID);
+
+            // 1. Generate the barcodes of the demo print bill with its rows' rule.
+            FormMetadata print = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint", true);
+            DynamicObject bill = BusinessDataServiceHelper.Load(ctx, "BD_BarCodePrint", null, OQLFilter.CreateHeadEntityFilter("FBILLNO = 'PB-DEMO'")).Single();
+            ExtendedDataEntity[] rows = ((DynamicObjectCollection)bill["FEntity"]).Select(e => new ExtendedDataEntity(e)).ToArray();
+            long ruleId = Convert.ToInt64(rows[0].DataEntity["BARCODERULE_Id"]);
+            BarCodeCreateResult created = Kingdee.BOS.App.ServiceHelper.GetService<IBarCodeCreateService>().BarCodeCreateByRule(ctx, print.BusinessInfo, ruleId, rows);
+            Console.WriteLine("Generated: " + string.Join(", ", created.CodeNumbers.SelectMany(c => c.Value)) + (created.AllDataRight ? "" : " " + created.ErrInfo));
+            Console.WriteLine("Already in the master file: " + string.Join(", ", created.ExistedNumbers));
             return 0;
         }
     }
