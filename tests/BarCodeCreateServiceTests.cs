@@ -3,6 +3,7 @@ using System.Linq;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.K3.BD.BarCode.App.Core;
@@ -40,7 +41,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
             {
                 DynamicObject row = new DynamicObject(print.BusinessInfo.GetEntity("FEntity").DynamicObjectType);
                 row["MaterialId_Id"] = 1001L;
-                row["MaterialId"] = BusinessDataServiceHelper.LoadSingle(Ctx, 1001L, print.BusinessInfo.GetField("FMaterialId").DynamicProperty is Kingdee.BOS.Orm.Metadata.DataEntity.IComplexProperty c ? (Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType)c.ComplexPropertyType : null);
+                row["MaterialId"] = BusinessDataServiceHelper.LoadSingle(Ctx, 1001L, ((BaseDataField)print.BusinessInfo.GetField("FMaterialId")).RefFormDynamicObjectType);
                 row["CreateNumber"] = 1;
                 fill(row);
                 entries.Add(row);
