@@ -104,5 +104,15 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Assert.False(result.AllDataRight);
             Assert.Equal("当前规则没有设置参与编码的属性项！", result.ErrInfo);
         }
+
+        [Fact]
+        public void DeleteBarCodePoolRemovesOnePrintsRows()
+        {
+            Sql("insert into T_BD_BARCODEPOOL (FID, FPRINTID, FBARCODE) values (1, 'P1', 'A'), (2, 'P1', 'B'), (3, 'P2', 'C')");
+
+            new Kingdee.K3.BD.BarCode.App.Core.BarCodeItem.BarCoder().DeleteBarCodePool(Ctx, "P1");
+
+            Assert.Equal("C", DBUtils.ExecuteScalar<string>(Ctx, "select group_concat(FBARCODE) from T_BD_BARCODEPOOL", ""));
+        }
     }
 }
