@@ -194,11 +194,8 @@ namespace Kingdee.BOS.Orm.DataEntity
     {
         public DynamicObjectCollection(DynamicObjectType dt, object parent = null)
         {
-            DynamicCollectionItemPropertyType = dt;
             Parent = parent;
         }
-
-        public DynamicObjectType DynamicCollectionItemPropertyType { get; private set; }
 
         public object Parent { get; private set; }
 

@@ -118,9 +118,8 @@ namespace Kingdee.BOS.Core.Metadata
             meta = new FormMetadata { Id = (string)form.Attribute("id"), Name = (string)form.Attribute("name"), BusinessInfo = new BusinessInfo() };
             meta.BusinessInfo.Form = new Form
             {
-                Id = meta.Id,
                 Sequence = (string)form.Attribute("sequence"),
-                LinkSet = new LinkSet { LinkEntitys = form.Elements("Link").Select(l => new LinkEntity { Key = (string)l.Attribute("key"), ParentEntityKey = (string)l.Attribute("parent"), TableName = (string)l.Attribute("table") }).ToList() }
+                LinkSet = new LinkSet { LinkEntitys = form.Elements("Link").Select(l => new LinkEntity { Key = (string)l.Attribute("key") }).ToList() }
             };
             forms[formId] = meta;
             Entity head = null;
@@ -256,8 +255,6 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
 {
     public class Form
     {
-        public string Id { get; set; }
-
         /// <summary>The id sequence of the head table, where it is not named after the table.</summary>
         public string Sequence { get; set; }
 
@@ -272,10 +269,6 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
     public class LinkEntity
     {
         public string Key { get; set; }
-
-        public string ParentEntityKey { get; set; }
-
-        public string TableName { get; set; }
     }
 }
 
