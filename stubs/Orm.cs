@@ -73,7 +73,8 @@ namespace Kingdee.BOS.Orm
         {
             DynamicObject obj = new DynamicObject(entity.DynamicObjectType);
             object id = row[entity.PrimaryKey];
-            obj["Id"] = Convert.ToInt64(id);
+            long number;
+            obj["Id"] = long.TryParse(Convert.ToString(id), out number) ? (object)number : id;
             if (entity.SeqColumn != null && row.DynamicObjectType.Properties.Contains(entity.SeqColumn))
             {
                 obj["Seq"] = Convert.ToInt32(row[entity.SeqColumn] ?? 0);

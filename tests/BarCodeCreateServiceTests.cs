@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
@@ -37,15 +38,16 @@ namespace Kingdee.K3.BD.BarCode.Tests
             bill["BillNo"] = "PB01";
             bill["Date"] = new DateTime(2026, 12, 14);
             var entries = (DynamicObjectCollection)bill["FEntity"];
+            var entryType = print.BusinessInfo.GetEntity("FEntity").DynamicObjectType;
             foreach (var fill in rows)
             {
-                DynamicObject row = new DynamicObject(print.BusinessInfo.GetEntity("FEntity").DynamicObjectType);
+                DynamicObject row = new DynamicObject(entryType);
                 row["MaterialId_Id"] = 1001L;
-                row["MaterialId"] = BusinessDataServiceHelper.LoadSingle(Ctx, 1001L, ((BaseDataField)print.BusinessInfo.GetField("FMaterialId")).RefFormDynamicObjectType);
                 row["CreateNumber"] = 1;
                 fill(row);
                 entries.Add(row);
             }
+            Kingdee.BOS.App.ServiceHelper.GetService<IDBService>().LoadReferenceObject(Ctx, entries.ToArray(), entryType, false);
             return entries.Select(e => new ExtendedDataEntity(e)).ToArray();
         }
 
@@ -92,6 +94,62 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Assert.Equal(new[] { "M-001002" }, result.ExistedNumbers);
             Assert.Equal("M-001001:1001:L7:40:A", DBUtils.ExecuteScalar<string>(Ctx,
                 "select group_concat(FBARCODE || ':' || FMATERIALID || ':' || FLOT_TEXT || ':' || FBARCODERULE || ':' || FDOCUMENTSTATUS) from T_BD_BARCODEMAIN where FID > 1", ""));
+        }
+
+        [Fact]
+        public void AssistantDataAndFlexSegments()
+        {
+            Sql(@"insert into T_BD_BARCODEITEM (FID, FTYPE, FBARCODEFIELDKEY) values (7, 'ASSISTANTDATA', 'FGrade'), (8, 'OTHER', 'FStockLocId'), (9, 'OTHER', 'FAuxPropId');
+                insert into T_BAS_ASSISTANTDATAENTRY (FENTRYID, FNUMBER) values ('g1', 'A1');
+                insert into T_BAS_FLEXVALUES (FID, FFLEXNUMBER, FNUMBER) values (1, 'FF100001', 'WH'), (2, 'FF100002', 'SHELF');
+                insert into T_BAS_FLEXVALUESENTRY (FENTRYID, FID, FNUMBER) values (501, 1, 'W1'), (502, 2, 'S2');
+                insert into T_BAS_FLEXVALUESDETAIL (FID, FF100001, FF100002) values (300, 501, 502);
+                insert into T_BD_FLEXAUXPROPERTY (FID, FFLEXNUMBER, FNUMBER) values (1, 'FF100001', 'COLOR'), (2, 'FF100002', 'SIZE');
+                insert into T_BD_FLEXSITEMDETAILV (FID, FF100001, FF100002) values (400, 'RED', 'XL');");
+            Rule(70, "R70", "Rule", 0, "0", @"insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FSEPERATOR, FCODEITEM) values
+                (1, 70, 1, 7, 2, '-', '1'), (2, 70, 2, 8, 4, '-', '1'), (3, 70, 3, 9, 5, ' ', '1');");
+
+            var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 70, Rows(r => { r["Grade_Id"] = "g1"; r["StockLocId_Id"] = 300L; r["AuxPropId_Id"] = 400L; }));
+
+            Assert.Equal("A1-W1S2-REDXL", result.CodeNumbers.Single().Value.Single());
+        }
+
+        [Fact]
+        public void BoxCodesPackTheRowsCodes()
+        {
+            Rule(60, "R60", "BitchMainComp", 0, "0", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FADDCHAR, FALIGNTYPE, FCODEITEM) values (1, 60, 1, 3, 5, ' ', 'L', '1'), (2, 60, 2, 5, 3, '0', 'R', '1');");
+            Rule(61, "R61", "Rule", 0, "0", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FPROJECTVALUE, FADDCHAR, FALIGNTYPE, FCODEITEM) values (3, 61, 1, 1, 2, 'BX', ' ', 'L', '1'), (4, 61, 2, 5, 2, ' ', '0', 'R', '1');");
+
+            var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 60, Rows(r =>
+            {
+                r["CreateNumber"] = 10; r["Qty"] = 100m; r["BoxQty"] = 30m; r["CreateBoxNumber"] = 3; r["BARCODEBOXRULE_Id"] = 61L;
+            }));
+
+            var boxes = result.BoxContrastNumbers.Single().Value;
+            Assert.Equal(new[] { "BX01", "BX02", "BX03", "" }, boxes.Keys);
+            Assert.Equal(new[] { "M-001004", "M-001005", "M-001006" }, boxes["BX02"]);
+            Assert.Equal(new[] { "M-001010" }, boxes[""]);
+            Assert.Equal("BX01:3:3,BX02:3:3,BX03:3:3", DBUtils.ExecuteScalar<string>(Ctx,
+                "select group_concat(p.FPACKAGING || ':' || p.FENTRYCOUNT || ':' || m.FQTY) from t_UN_Packaging p join T_BD_BARCODEMAIN m on m.FBARCODE = p.FPACKAGING", ""));
+            Assert.Equal("M-001009", DBUtils.ExecuteScalar<string>(Ctx, "select max(FENTRYBARCODE) from t_UN_PackagingEntry where FITEMID = 1001", ""));
+        }
+
+        [Fact]
+        public void CreateBarCodePoolCopiesBatchRowsAndSavesDynamicRows()
+        {
+            Rule(40, "R40", "BitchMainComp", 0, "0", "");
+            Rule(41, "R41", "DynamicExp", 0, "0", "");
+            Sql("insert into T_BD_BARCODEMAIN (FID, FBARCODE, FMATERIALID, FLOT_TEXT, FBARCODERULE) values (1, 'C1', 1001, 'L1', 40)");
+            FormMetadata pool = MetaDataServiceHelper.Load(Ctx, "BD_BarCodePool", true);
+            var rows = Rows(r => { r["BARCODERULE_Id"] = 40L; r["BarCode"] = "C1"; r["PrintNumber"] = 2; },
+                r => { r["BARCODERULE_Id"] = 41L; r["BarCode"] = "D1"; r["PrintNumber"] = 1; r["Qty"] = 4m; });
+
+            new Kingdee.K3.BD.BarCode.App.Core.BarCodeItem.BarCoder().CreateBarCodePool(Ctx, "P1", rows.Select(r => r.DataEntity).ToArray(),
+                print.BusinessInfo.GetEntity("FEntity").Fields, pool, pool.BusinessInfo.GetDynamicObjectType(), pool.BusinessInfo.GetFieldList(), "FBARCODE,FMATERIALID,FLOT_TEXT,FBARCODERULE");
+
+            Assert.Equal("C1:1001:L1:40:P1,C1:1001:L1:40:P1,D1:1001: :41:P1", DBUtils.ExecuteScalar<string>(Ctx,
+                "select group_concat(FBARCODE || ':' || FMATERIALID || ':' || FLOT_TEXT || ':' || FBARCODERULE || ':' || FPRINTID) from (select * from T_BD_BARCODEPOOL order by FBARCODE)", ""));
+            Assert.Equal("4:A:1", DBUtils.ExecuteScalar<string>(Ctx, "select FQTY || ':' || FFORBIDSTATUS || ':' || FCREATEORGID from T_BD_BARCODEPOOL where FBARCODE = 'D1'", ""));
         }
 
         [Fact]
