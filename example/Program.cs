@@ -39,6 +39,10 @@ namespace Kingdee.K3.BD.BarCode.Example
             BarCodeCreateResult created = Kingdee.BOS.App.ServiceHelper.GetService<IBarCodeCreateService>().BarCodeCreateByRule(ctx, print.BusinessInfo, ruleId, rows);
             Console.WriteLine("Generated: " + string.Join(", ", created.CodeNumbers.SelectMany(c => c.Value)) + (created.AllDataRight ? "" : " " + created.ErrInfo));
             Console.WriteLine("Already in the master file: " + string.Join(", ", created.ExistedNumbers));
+
+            // 2. Explain the first generated barcode and print the scan entry as JSON.
+            string first = created.CodeNumbers.SelectMany(c => c.Value).First();
+            Console.WriteLine("Explained " + first + ": " + Kingdee.BOS.App.ServiceHelper.GetService<IBarCodeExplainService>().ExplainBarCodeToJsonString(ctx, first, ruleId, "BD_BarCodePrint", "PB-DEMO"));
             return 0;
         }
     }

@@ -689,7 +689,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 // rejected.
                 if (checkNum > 0)
                 {
-                    string endCode = Convert.ToString(bkBarcode.Substring(bkBarcode.Length - checkNum - 1));
+                    string endCode = Convert.ToString(bkBarcode.Substring(bkBarcode.Length - checkNum));
                     bkBarcode = bkBarcode.Substring(0, bkBarcode.Length - checkNum);
                     if (StringUtils.IsNumeric(bkBarcode))
                     {
@@ -1217,7 +1217,7 @@ WHERE T1.FNUMBER = @barcode";
                 if (stockLocId > 0)
                 {
                     doMaterial["StockLocId_Id"] = stockLocId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("StockLocId");
+                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FStockLocId");
                     DynamicObjectType propertyType = (DynamicObjectType)((IComplexProperty)fieldMeta.DynamicProperty).ComplexPropertyType;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, stockLocId, propertyType);
                     doMaterial["StockLocId"] = doRefData;
