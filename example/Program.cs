@@ -8,6 +8,7 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.BarCode.App.Core;
 using Kingdee.K3.BD.BarCode.Contracts;
 using Kingdee.K3.BD.BarCode.Core;
 
@@ -43,6 +44,12 @@ namespace Kingdee.K3.BD.BarCode.Example
             // 2. Explain the first generated barcode and print the scan entry as JSON.
             string first = created.CodeNumbers.SelectMany(c => c.Value).First();
             Console.WriteLine("Explained " + first + ": " + Kingdee.BOS.App.ServiceHelper.GetService<IBarCodeExplainService>().ExplainBarCodeToJsonString(ctx, first, ruleId, "BD_BarCodePrint", "PB-DEMO"));
+
+            // 3. Run the scheduled scan-task job once at the demo scheme's due time and print its log.
+            DateTime due = DBUtils.ExecuteScalar<DateTime>(ctx, "SELECT FNEXTEXETIME FROM t_UN_SCANTASKSCHEME WHERE FNUMBER = 'DEMO'", DateTime.MinValue);
+            new BarCodeBuildTaskScheduleService().Run(ctx, new Schedule { ExecuteTime = due });
+            Console.WriteLine("Scan-task job at " + due.ToString("yyyy-MM-dd HH:mm") + ": " + DBUtils.ExecuteScalar<string>(ctx,
+                "SELECT FRESULTDESC FROM T_UN_BARCODESCANTASKCREATELOG ORDER BY FBEGINTIME DESC, FID DESC LIMIT 1", string.Empty).Replace("\n", " "));
             return 0;
         }
     }

@@ -98,6 +98,21 @@ namespace Kingdee.BOS.Core.Metadata
     {
         private static readonly Dictionary<string, FormMetadata> forms = new Dictionary<string, FormMetadata>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Reads Metadata/{name}.xml from beside the loaded assemblies.</summary>
+        internal static XElement LoadFile(string name)
+        {
+            string path = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location != "")
+                .Select(a => Path.GetDirectoryName(a.Location))
+                .Concat(new[] { AppDomain.CurrentDomain.BaseDirectory })
+                .Select(dir => Path.Combine(dir, "Metadata", name + ".xml"))
+                .FirstOrDefault(File.Exists);
+            if (path == null)
+            {
+                throw new KDException("Metadata", "No metadata for " + name);
+            }
+            return XElement.Load(path);
+        }
+
         public static FormMetadata Load(string formId)
         {
             FormMetadata meta;
@@ -105,16 +120,7 @@ namespace Kingdee.BOS.Core.Metadata
             {
                 return meta;
             }
-            string path = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location != "")
-                .Select(a => Path.GetDirectoryName(a.Location))
-                .Concat(new[] { AppDomain.CurrentDomain.BaseDirectory })
-                .Select(dir => Path.Combine(dir, "Metadata", formId + ".xml"))
-                .FirstOrDefault(File.Exists);
-            if (path == null)
-            {
-                throw new KDException("Metadata", "No metadata for form " + formId);
-            }
-            XElement form = XElement.Load(path);
+            XElement form = LoadFile(formId);
             meta = new FormMetadata { Id = (string)form.Attribute("id"), Name = (string)form.Attribute("name"), BusinessInfo = new BusinessInfo() };
             meta.BusinessInfo.Form = new Form
             {

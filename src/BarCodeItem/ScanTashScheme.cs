@@ -229,7 +229,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             //过滤单据状态
                             filterStr.Append("FDOCUMENTSTATUS='C' AND FCLOSESTATUS='A'");
                         }
-                        DynamicObject[] sourBills = BusinessDataServiceHelper.Load(context, sourceBillType, null, sqlFilter);
+                        DynamicObject[] sourBills = BusinessDataServiceHelper.Load(context, sourceBillType, null, OQLFilter.CreateHeadEntityFilter(filterStr.ToString()));
                         FormMetadata sourMeta = (FormMetadata)MetaDataServiceHelper.Load(context, Convert.ToString(sourceBillType), true);
                         DynamicObject sourceConfigEntry = null;
                         //找匹配ID
