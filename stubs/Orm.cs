@@ -194,9 +194,10 @@ namespace Kingdee.BOS.Orm
             using (App.Data.KDTransactionScope scope = new App.Data.KDTransactionScope(System.Transactions.TransactionScopeOption.Required))
             {
                 Entity head = info.Entities[0];
+                Dictionary<Entity, HashSet<string>> columns = new Dictionary<Entity, HashSet<string>>();
                 foreach (DynamicObject obj in objects)
                 {
-                    Save(ctx, info, head, obj, null, info.Form.Sequence ?? head.TableName);
+                    Save(ctx, info, head, obj, null, info.Form.Sequence ?? head.TableName, columns);
                 }
                 scope.Complete();
             }
@@ -204,13 +205,17 @@ namespace Kingdee.BOS.Orm
             return result;
         }
 
-        private static void Save(Context ctx, BusinessInfo info, Entity entity, DynamicObject obj, object parentId, string sequence)
+        /// <param name="columns">Each entity's table columns, read once per save call.</param>
+        private static void Save(Context ctx, BusinessInfo info, Entity entity, DynamicObject obj, object parentId, string sequence, Dictionary<Entity, HashSet<string>> columns)
         {
             if (Convert.ToInt64(obj["Id"]) == 0)
             {
                 obj["Id"] = GetSequence(ctx, sequence, 1).First();
             }
-            HashSet<string> columns = new HashSet<string>(DBUtils.ExecuteDynamicObject(ctx, "PRAGMA table_info(" + entity.TableName + ")").Select(r => Convert.ToString(r["name"])), StringComparer.OrdinalIgnoreCase);
+            if (!columns.ContainsKey(entity))
+            {
+                columns[entity] = new HashSet<string>(DBUtils.ExecuteDynamicObject(ctx, "PRAGMA table_info(" + entity.TableName + ")").Select(r => Convert.ToString(r["name"])), StringComparer.OrdinalIgnoreCase);
+            }
             Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             values[entity.PrimaryKey] = obj["Id"];
             if (entity.Parent != null)
@@ -236,7 +241,7 @@ namespace Kingdee.BOS.Orm
                     values[field.FieldName] = obj[field.PropertyName];
                 }
             }
-            List<string> names = values.Keys.Where(columns.Contains).ToList();
+            List<string> names = values.Keys.Where(columns[entity].Contains).ToList();
             List<SqlParam> paras = names.Select((n, i) => new SqlParam("@p" + i, KDDbType.String, values[n])).ToList();
             if (DBUtils.Execute(ctx, string.Format("UPDATE {0} SET {1} WHERE {2} = @p0", entity.TableName,
                 string.Join(",", names.Select((n, i) => n + " = @p" + i)), entity.PrimaryKey), paras) == 0)
@@ -258,7 +263,7 @@ namespace Kingdee.BOS.Orm
                         entry["Seq"] = seq;
                     }
                     seq++;
-                    Save(ctx, info, child, entry, obj["Id"], child.TableName);
+                    Save(ctx, info, child, entry, obj["Id"], child.TableName, columns);
                 }
             }
         }
