@@ -59,11 +59,12 @@ namespace Kingdee.K3.BD.BarCode.Tests
                 (4, 10, 4, 4, 4, 0, ' ', '_', 'L', '-', '1', '0'), (5, 10, 5, 6, 6, 1, ' ', ' ', 'L', ' ', '1', '0'), (6, 10, 6, 5, 2, 0, ' ', '0', 'R', ' ', '1', '0');");
 
             var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 10, Rows(r => r["CreateNumber"] = 3));
-            var again = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 10, Rows(r => r["CreateNumber"] = 97));
+            var again = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 10, Rows(r => r["CreateNumber"] = 97, r => { }));
 
             Assert.True(result.AllDataRight);
             Assert.Equal(new[] { "AB-00PB01-M-0-M8__-26121401", "AB-00PB01-M-0-M8__-26121402", "AB-00PB01-M-0-M8__-26121403" }, result.CodeNumbers.Single().Value);
-            Assert.Equal("AB-00PB01-M-0-M8__-261214100", again.CodeNumbers.Single().Value.Last());
+            Assert.Equal("AB-00PB01-M-0-M8__-261214100", again.CodeNumbers[0].Value.Last());
+            Assert.Equal("AB-00PB01-M-0-M8__-261214101", again.CodeNumbers[1].Value.Single());
             Assert.Equal(3L, DBUtils.ExecuteScalar<long>(Ctx, "select FLENGTH from T_BD_BARCODERULEENTRY where FENTRYID = 6", 0));
             Assert.Empty(result.ExistedNumbers);
         }
@@ -74,11 +75,11 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Rule(20, "R20", "Rule", 1, "1", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FPROJECTVALUE, FCODEITEM) values (1, 20, 1, 1, 3, '123', '1');");
             Rule(30, "R30", "Rule", 0, "0", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FPROJECTVALUE, FCODEITEM) values (2, 30, 1, 1, 2, 'ZZ', '1');");
 
-            var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 20, Rows(r => r["BARCODERULE_Id"] = 30L, r => { }));
+            var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 20, Rows(r => { }, r => r["BARCODERULE_Id"] = 30L));
 
-            Assert.Equal("ZZ", result.CodeNumbers[0].Value.Single());
-            Assert.Equal("1236<R20>", result.CodeNumbers[1].Value.Single());
-            Assert.Equal("", result.BoxContrastNumbers[1].Value.Keys.Single());
+            Assert.Equal("1236<R20>", result.CodeNumbers[0].Value.Single());
+            Assert.Equal("ZZ", result.CodeNumbers[1].Value.Single());
+            Assert.Equal("", result.BoxContrastNumbers[0].Value.Keys.Single());
         }
 
         [Fact]

@@ -162,6 +162,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             foreach (string k in BarNumber)
                             {
                                 var number = k;
+                                strChkNum = string.Empty;
                                 // A check digit is added only when the rule asks for one and the
                                 // code is purely numeric.
                                 if (existedNumber > 0 && commonService.isNumStr(number))
@@ -218,6 +219,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 foreach (string k in BoxBarNumber)
                                 {
                                     var number = k;
+                                    strChkNum = string.Empty;
                                     if (existedNumber > 0 && commonService.isNumStr(number))
                                     {
                                         strChkNum = commonService.GetCheckNum(number, existedNumber);
@@ -617,12 +619,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 {
                     // flowNos is indexed up to createNumber - 1, so GetFormatedNumbers must return
                     // at least that many values.
+                    // The placeholder was written with Length; OldLength keeps that length when
+                    // GetFormatedNumbers grows the flow number.
+                    FlowItem.OldLength = FlowItem.Length;
                     flowNos = FlowItem.GetFormatedNumbers(strFlowCheckNumber, createNumber);
                     for (int i = 0; i < createNumber; i++)
                     {
-                        // The placeholder was written with Length but is searched for with
-                        // OldLength. The two must format to the same text, or the placeholder
-                        // stays in the code.
                         lstNumbers.Add(strBarNumber.ToString().Replace(string.Format(FlowNoCodeItem.PlaceHolder, FlowItem.OldLength), flowNos[i]));                     
                     }
                 }
