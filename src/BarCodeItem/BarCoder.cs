@@ -617,11 +617,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             {
                 if (FlowItem != null)
                 {
-                    // flowNos is indexed up to createNumber - 1, so GetFormatedNumbers must return
-                    // at least that many values.
                     // The placeholder was written with Length; OldLength keeps that length when
                     // GetFormatedNumbers grows the flow number.
                     FlowItem.OldLength = FlowItem.Length;
+                    // flowNos is indexed up to createNumber - 1, so GetFormatedNumbers must return
+                    // at least that many values.
                     flowNos = FlowItem.GetFormatedNumbers(strFlowCheckNumber, createNumber);
                     for (int i = 0; i < createNumber; i++)
                     {
