@@ -184,10 +184,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     return dyColl;
                 }
                 SetInfoToCache(ctx, "BarCodeToBillSystemParameters",orgId.ToString(), dic.ToList());
-                // Reads back from the cache instead of using dic directly, so if the Put failed
-                // dyColl becomes null and the caller receives null rather than the rows.
+                // Reads back from the cache; if the Put failed, the loaded rows are used.
                 value = GetInfoFromCache(ctx, "BarCodeToBillSystemParameters",orgId.ToString());
-                dyColl = value as List<DynamicObject>;
+                dyColl = value as List<DynamicObject> ?? dic.ToList();
             }
             else
             {
@@ -792,7 +791,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             INNER JOIN table(fn_StrSplit(@FBILLID,',',2)) T1 ON TB.FBILLID = T1.FID
                             WHERE FFORBIDSTATUS = 'A' AND FDOCUMENTSTATUS != 'Z' AND TB.FISCHECK = '1'";
             List<SqlParam> list = new List<SqlParam>();
-            list.Add(new SqlParam("@FBILLID", KDDbType.String, lFormIds.Distinct().ToArray()));
+            list.Add(new SqlParam("@FBILLID", KDDbType.udt_varchartable, lFormIds.Distinct().ToArray()));
             using (IDataReader dr = DBUtils.ExecuteReader(ctx, sql, list))
             {
                 while (dr.Read())

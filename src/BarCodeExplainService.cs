@@ -226,6 +226,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             }
                             errorMessage = exception;
                             exception = string.Empty;
+                            doResult = new DynamicObject(objType);
                         }
                         if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(errorMessage))
                         {
@@ -505,6 +506,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             }
                             errorMessage = exception;
                             exception = string.Empty;
+                            doResult = new DynamicObject(objType);
                         }
                         if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(errorMessage))
                         {
@@ -828,11 +830,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     if (entry.CodeLength == 0)
                     {
                         // A variable-length item ends at its separator. The segment plus one
-                        // separator character is removed, e.g. "A01|B02" with '|' gives "A01" and
-                        // leaves "B02". A space separator means "none" and removes nothing extra.
+                        // separator character, where one follows, is removed, e.g. "A01|B02" with
+                        // '|' gives "A01" and leaves "B02". A space separator means "none" and
+                        // removes nothing extra.
                         splitCode = barcode.Split(entry.Seperator)[0];
                         splitBarCodes.Add(entry, splitCode);
-                        int removeIndex = splitCode.Length + (entry.Seperator.IsNullOrEmptyOrWhiteSpace() ? 0 : 1);
+                        int removeIndex = Math.Min(barcode.Length, splitCode.Length + (entry.Seperator.IsNullOrEmptyOrWhiteSpace() ? 0 : 1));
                         if (barcode.Length >= removeIndex)
                         {
                             barcode = barcode.Remove(0, removeIndex);
@@ -869,8 +872,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             splitBarCodes.Add(entry, barCodeRuleValue);
 
                             // The next segment starts after this one and, if a real separator is
-                            // set, one separator character.
-                            int removeIndex = splitCode.Length + (entry.Seperator.IsNullOrEmptyOrWhiteSpace() ? 0 : 1);
+                            // set and the barcode goes on, one separator character.
+                            int removeIndex = Math.Min(barcode.Length, splitCode.Length + (entry.Seperator.IsNullOrEmptyOrWhiteSpace() ? 0 : 1));
                             if (barcode.Length >= removeIndex)
                             {
                                 barcode = barcode.Remove(0, removeIndex);
@@ -995,7 +998,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             {
                                 try
                                 {
-                                    barcodeValue = Convert.ToString(barcodeFormater["FormatValue"]) == null ? "yyyyMMdd" : Convert.ToString(barcodeFormater["FormatValue"]);
+                                    barcodeValue = ObjectUtils.IsNullOrEmptyOrWhiteSpace(barcodeFormater["FormatValue"]) ? "yyyyMMdd" : Convert.ToString(barcodeFormater["FormatValue"]);
                                     // The segment must match the format exactly, or the format
                                     // default "yyyyMMdd", e.g. "20240105". An empty segment leaves
                                     // the date unset.

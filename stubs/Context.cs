@@ -29,6 +29,7 @@ namespace Kingdee.BOS
         {
             Name = name;
             Value = value;
+            IsTable = dbType == KDDbType.udt_inttable || dbType == KDDbType.udt_varchartable;
         }
 
         public SqlParam(string name, System.Data.DbType dbType, object value)
@@ -40,6 +41,9 @@ namespace Kingdee.BOS
         public string Name { get; private set; }
 
         public object Value { get; private set; }
+
+        /// <summary>A table-valued parameter: its array goes to fn_StrSplit as a row set.</summary>
+        internal bool IsTable { get; private set; }
     }
 
     public class KDException : Exception

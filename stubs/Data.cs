@@ -41,7 +41,7 @@ namespace Kingdee.BOS.App.Data
             {
                 if (sql.IndexOf(param.Name, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    command.Parameters.Add(new SqliteParameter(param.Name, ToDbValue(param.Value)));
+                    command.Parameters.Add(new SqliteParameter(param.Name, ToDbValue(param.Value, param.IsTable)));
                 }
             }
             return command;
@@ -79,7 +79,7 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
-        private static object ToDbValue(object value)
+        private static object ToDbValue(object value, bool isTable)
         {
             if (value == null)
             {
@@ -93,7 +93,7 @@ namespace Kingdee.BOS.App.Data
             {
                 return (bool)value ? "1" : "0";
             }
-            if (value is IEnumerable && !(value is string))
+            if (isTable && value is IEnumerable && !(value is string))
             {
                 // An array goes to fn_StrSplit as a JSON list, read back with json_each.
                 return "[" + string.Join(",", ((IEnumerable)value).Cast<object>().Select(JsonItem)) + "]";

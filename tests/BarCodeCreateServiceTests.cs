@@ -136,6 +136,26 @@ namespace Kingdee.K3.BD.BarCode.Tests
         }
 
         [Fact]
+        public void BoxCodesUnderAPlainRuleWithSpareBoxesMissingBoxRuleOrNoQuantity()
+        {
+            Rule(60, "R60", "Rule", 0, "0", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FADDCHAR, FALIGNTYPE, FCODEITEM) values (1, 60, 1, 3, 5, ' ', 'L', '1'), (2, 60, 2, 5, 3, '0', 'R', '1');");
+            Rule(61, "R61", "Rule", 0, "0", "insert into T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FPROJECTVALUE, FADDCHAR, FALIGNTYPE, FCODEITEM) values (3, 61, 1, 1, 2, 'BX', ' ', 'L', '1'), (4, 61, 2, 5, 2, ' ', '0', 'R', '1');");
+
+            var result = service.BarCodeCreateByRule(Ctx, print.BusinessInfo, 60, Rows(
+                r => { r["CreateNumber"] = 2; r["Qty"] = 20m; r["BoxQty"] = 10m; r["CreateBoxNumber"] = 4; r["BARCODEBOXRULE_Id"] = 61L; },
+                r => { r["Qty"] = 10m; r["BoxQty"] = 10m; r["CreateBoxNumber"] = 2; },
+                r => { r["BoxQty"] = 10m; r["CreateBoxNumber"] = 1; r["BARCODEBOXRULE_Id"] = 61L; }));
+
+            var boxes = result.BoxContrastNumbers[0].Value;
+            Assert.Equal(new[] { "BX01", "BX02", "BX03", "BX04" }, boxes.Keys);
+            Assert.Equal(new[] { "M-001002" }, boxes["BX02"]);
+            Assert.Equal("M-001003", result.BoxContrastNumbers[1].Value[""].Single());
+            Assert.Equal("M-001004", result.BoxContrastNumbers[2].Value[""].Single());
+            Assert.Equal("BX01:1:1,BX02:1:1,BX03:0:1,BX04:0:1", DBUtils.ExecuteScalar<string>(Ctx,
+                "select group_concat(p.FPACKAGING || ':' || p.FENTRYCOUNT || ':' || m.FQTY) from t_UN_Packaging p join T_BD_BARCODEMAIN m on m.FBARCODE = p.FPACKAGING", ""));
+        }
+
+        [Fact]
         public void CreateBarCodePoolCopiesBatchRowsAndSavesDynamicRows()
         {
             Rule(40, "R40", "BitchMainComp", 0, "0", "");

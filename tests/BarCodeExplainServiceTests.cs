@@ -57,6 +57,10 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Assert.Equal(new DateTime(2026, 12, 14), entry["ProductionDate"]);
             Assert.Equal(12m, Convert.ToDecimal(entry["Qty"]));
             Assert.Equal("80:1001:12:C", MasterRow("BOLT8-261214-0012<R80>"));
+
+            Sql("insert into T_BD_BARCODEITEMFORMAT (FID, FFORMATVALUE) values (2, ' ');");
+            Rule(81, "Rule", 0, 0, 0, "(4, 81, 1, 4, 8, 2, ' ', 'L', ' ', '1')");
+            Assert.Equal(new DateTime(2026, 12, 14), service.ExplainBarCode(Ctx, "20261214", 81, "", "")["ProductionDate"]);
         }
 
         [Fact]

@@ -197,7 +197,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             var field = _billInfo.GetField("FCREATEBOXNUMBER");
                             var createBoxNumber = Convert.ToInt32(BarCodeCommonService.GetFieldValueFromEntity(field, entity.DataEntity));
                             // Box codes are made only when the entity asks for at least one box. A
-                            // box rule of 0 leaves BoxBarNumber as it was.
+                            // box rule of 0 gives the entity no box codes.
+                            BoxBarNumber = new List<string>();
                             if (createBoxNumber > 0)
                             {
                                 if (barcodeboxruleId != 0)
@@ -213,6 +214,13 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                     }
                                     GetCheckNum(ctx, barcodeboxruleId, 2);
                                     existedNumber = _ichecknumBox; existedIsRuleCode = _isRuleCodeBox; existedNumberRule = _sRuleNumberBox;
+                                    // Box codes always get master rows, so the master-file
+                                    // metadata is loaded here too when no rule has needed it yet.
+                                    if (!isEffectMainFiles)
+                                    {
+                                        InitMainInfo();
+                                        isEffectMainFiles = true;
+                                    }
                                     CreateBarCodeNum(entity, items, out BoxBarNumber, true);
                                 }
 
@@ -1141,8 +1149,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             var qty = Convert.ToDecimal(BarCodeCommonService.GetFieldValueFromEntity(field, entity.DataEntity));
             // Box coefficient is how many item codes fit in one box: box quantity divided by the
             // quantity each item code stands for, rounded down. Example: FQTY 100 over
-            // FCREATENUMBER 10 gives 10 per code; FBOXQTY 30 / 10 = 3 codes per box.
-            var boxcoefficient = Math.Floor(ruleQty / (qty / createbarCodeNumber));
+            // FCREATENUMBER 10 gives 10 per code; FBOXQTY 30 / 10 = 3 codes per box. A count below 1
+            // counts as 1, as in CreateBarCodeNum, and a zero FQTY gives 0.
+            var boxcoefficient = qty == 0 ? 0 : Math.Floor(ruleQty / (qty / Math.Max(createbarCodeNumber, 1)));
             // With no box codes or a coefficient of 0 (a box holds less than one code), nothing is
             // packed and every item code goes under the empty key as loose codes.
             if (BoxCodeNumbers.Count() == 0 || boxcoefficient == 0)
@@ -1175,16 +1184,18 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 var packageBarCode2 = new string[Convert.ToInt32(boxcoefficient)];
                 var primaryEntrykeys = new long[Convert.ToInt32(boxcoefficient)];
                 // The last box takes whatever remains up to CodeNumberCount. Example: 10 codes,
-                // coefficient 3, box index 3 copies 10 - 9 = 1 code.
+                // coefficient 3, box index 3 copies 10 - 9 = 1 code. Boxes beyond the codes stay
+                // empty.
+                int start = Math.Min(i * number, CodeNumberCount);
                 if (i == BoxCodeNumbers.Count() - 1)
                 {
-                    Array.ConstrainedCopy(CodeNumbers.ToArray(), i * number, packageBarCode2, 0, CodeNumberCount - i * number);
-                    Array.ConstrainedCopy(entryIds.ToArray(), i * number, primaryEntrykeys, 0, CodeNumberCount - i * number);
+                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packageBarCode2, 0, CodeNumberCount - start);
+                    Array.ConstrainedCopy(entryIds.ToArray(), start, primaryEntrykeys, 0, CodeNumberCount - start);
                 }
                 else
                 {
-                    Array.ConstrainedCopy(CodeNumbers.ToArray(), i * number, packageBarCode2, 0, number);
-                    Array.ConstrainedCopy(entryIds.ToArray(), i * number, primaryEntrykeys, 0, number);
+                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packageBarCode2, 0, Math.Min(number, CodeNumberCount - start));
+                    Array.ConstrainedCopy(entryIds.ToArray(), start, primaryEntrykeys, 0, Math.Min(number, CodeNumberCount - start));
                 }
                 string sql = GetPackInfoSQL(ctx, entity, packageBarCode2.ToList(), packageBarCode, pks[i],primaryEntrykeys.ToList()).ToString();
                 // If the box code already has a queued statement (its master-row insert from
@@ -1418,7 +1429,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         {
                             if (_context.DatabaseType == DatabaseType.Oracle)
                             {
-                                strValues.AppendFormat(",to_date('{0}','yyyy-MM-dd HH24:mm:ss')", f.DynamicProperty.GetValue(dy));
+                                strValues.AppendFormat(",to_date('{0}','yyyy-MM-dd HH24:mi:ss')", Convert.ToDateTime(value).ToString("yyyy-MM-dd HH:mm:ss"));
                             }
                             else
                             {
@@ -1460,7 +1471,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         // status, 'A' forbid status, barcode, organization, print count 0, rule,
                         // creator, modifier, modify time, 0, 0, then qty for boxes and the mapped
                         // field values.
-                        strValue.AppendFormat("{0},{0},'A','A','{1}',{2},{3},{4},{5},{6},to_date('{7}','yyyy-MM-dd HH24:mm:ss'),{8},{9},{10}{11}", pks[i], EscapeSql(dybarcodeStr), _context.CurrentOrganizationInfo.ID, 0, ruleId, _context.UserId, _context.UserId, DateTime.Now.ToString(), 0, 0, qty, strValues);
+                        strValue.AppendFormat("{0},{0},'A','A','{1}',{2},{3},{4},{5},{6},to_date('{7}','yyyy-MM-dd HH24:mi:ss'),{8},{9},{10}{11}", pks[i], EscapeSql(dybarcodeStr), _context.CurrentOrganizationInfo.ID, 0, ruleId, _context.UserId, _context.UserId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), 0, 0, qty, strValues);
                     }
                     else
                     {
@@ -1470,7 +1481,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 else {
                     if (_context.DatabaseType == DatabaseType.Oracle)
                     {
-                        strValue.AppendFormat("{0},{0},'A','A','{1}',{2},{3},{4},{5},{6},to_date('{7}','yyyy-MM-dd HH24:mm:ss'),{8},{9}{10}", pks[i], EscapeSql(dybarcodeStr), _context.CurrentOrganizationInfo.ID, 0, ruleId, _context.UserId, _context.UserId, DateTime.Now.ToString(), 0, 0, strValues);
+                        strValue.AppendFormat("{0},{0},'A','A','{1}',{2},{3},{4},{5},{6},to_date('{7}','yyyy-MM-dd HH24:mi:ss'),{8},{9}{10}", pks[i], EscapeSql(dybarcodeStr), _context.CurrentOrganizationInfo.ID, 0, ruleId, _context.UserId, _context.UserId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), 0, 0, strValues);
                     }
                     else
                     {

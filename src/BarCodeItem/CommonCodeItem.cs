@@ -525,11 +525,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             else
             {
                 // A lot field that allows typed input holds plain text, not a linked object, so it
-                // is taken as is. On this path hasOri stays false, so the method returns false
-                // even when a value exists.
+                // is taken as is. A blank text counts as no value.
                 if (baseDataField is LotField && (baseDataField as LotField).InputModel != LotField.Enum_InputModel.SelectOnly)
                 {
                     oriValue = BarCodeCommonService.GetFieldValueFromEntity(baseDataField, rowData.DataEntity);
+                    hasOri = oriValue != null && !string.IsNullOrWhiteSpace(oriValue.ToString());
                 }
                 else
                 {

@@ -251,6 +251,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         // The source scan field is taken from the barcode item entry whose form id
                         // matches the source form, compared without regard to case.
                         DynamicObject srcFieldMacthItems = srcMacthEntry.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p["BILLFORMID_ID"]), Convert.ToString(sourceBillType))).FirstOrDefault();
+                        if (srcFieldMacthItems == null)
+                        {
+                            throw new Exception(string.Format(ResManager.LoadKDString("单据{0}在条码属性中不存在", "6b2b287f2de84a90", Kingdee.BOS.Resource.SubSystemType.BD), sourceBillType));
+                        }
                         var srcFieldKey = Convert.ToString(srcFieldMacthItems["FieldKey"]);
                         var srcEntity = sourMeta.BusinessInfo.GetField(srcFieldKey).Entity.EntryName;
                         var srcEntryKey = sourMeta.BusinessInfo.GetField(srcFieldKey).EntityKey;
