@@ -25,7 +25,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             if ((scanTaskSchemes != null) && (scanTaskSchemes.Count != 0))
             {
                 Logger.Info("BarCodeBuildTaskScheduleService", ResManager.LoadKDString("定时生成条码扫描方案服务开始执行", "0c9d874abdc04c00", SubSystemType.BASE, new object[0]));
-                List<BarCodeScanTaskSchemeModel> list2 = new List<BarCodeScanTaskSchemeModel>();
+                List<BarCodeScanTaskSchemeModel> dueSchemes = new List<BarCodeScanTaskSchemeModel>();
                 foreach (BarCodeScanTaskSchemeModel model in scanTaskSchemes)
                 {
                     // Both times are formatted to the minute, so seconds and milliseconds never
@@ -33,17 +33,16 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     // schedule time of 08:30:00.
                     if (!model.NextExeTime.ToString("yyyyMMddHHmm").Equals(schedule.ExecuteTime.ToString("yyyyMMddHHmm")))
                     {
-                        object[] args = new object[] { model.NextExeTime, schedule.ExecuteTime };
-                        Logger.Info("BarCodeBuildTaskScheduleService", string.Format(ResManager.LoadKDString("下一次执行时间为：{0} ，当前服务时间为：{1}", "c33bd13d25f04d5d", SubSystemType.BASE, new object[0]), args));
+                        Logger.Info("BarCodeBuildTaskScheduleService", string.Format(ResManager.LoadKDString("下一次执行时间为：{0} ，当前服务时间为：{1}", "c33bd13d25f04d5d", SubSystemType.BASE, new object[0]), model.NextExeTime, schedule.ExecuteTime));
                     }
                     else
                     {
-                        list2.Add(model);
+                        dueSchemes.Add(model);
                     }
                 }
                 // No scheme fell due in this minute, so nothing is executed and only the
                 // end-of-run notice is logged.
-                if (list2.Count == 0)
+                if (dueSchemes.Count == 0)
                 {
                     Logger.Info("BarCodeBuildTaskScheduleService", ResManager.LoadKDString("定时生成条码扫描方案服务方案执行时间不在计划内，执行结束", "7c07442af51340f8", SubSystemType.BASE, new object[0]));
                 }
@@ -51,7 +50,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 {
                     // Only the schemes whose next run time matched are passed on. The full list is
                     // never passed.
-                    scanTashScheme.ExecuteScheme(ctx, schedule, list2);
+                    scanTashScheme.ExecuteScheme(ctx, schedule, dueSchemes);
                     Logger.Info("BarCodeBuildTaskScheduleService", ResManager.LoadKDString("定时生成条码扫描方案服务执行结束", "f47edb17415748a4", SubSystemType.BASE, new object[0]));
                 }
             }

@@ -183,21 +183,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             {
                 var filter = string.Format(" FID={0} ", schemeId);
                 OQLFilter sqlFilter = OQLFilter.CreateHeadEntityFilter(filter);
-                DynamicObject DynamicObject = BusinessDataServiceHelper.Load(context, "UN_SCANTASKSCHEME", null, sqlFilter).FirstOrDefault();
+                DynamicObject scheme = BusinessDataServiceHelper.Load(context, "UN_SCANTASKSCHEME", null, sqlFilter).FirstOrDefault();
                 // When no scheme row matches the id, nothing is built and no message is logged.
-                if (DynamicObject != null)
+                if (scheme != null)
                 {
-                    var strFrequency = DynamicObject["FFrequency"].ToString();
-                    var dtNextExeTime = Convert.ToDateTime(DynamicObject["FNextExeTime"]);
+                    var strFrequency = scheme["FFrequency"].ToString();
+                    var dtNextExeTime = Convert.ToDateTime(scheme["FNextExeTime"]);
 
                     //根据频率计算上次执行时间
                     DateTime dtLastExeTime = CalculateExecuteTime(strFrequency, dtNextExeTime, "last");
                     // Each entry of the scheme is one scan configuration pairing a source bill
                     // form with a target bill form.
-                    DynamicObjectCollection ScanConfigentitys = DynamicObject["UN_SCANTASKSCHEMEEntity"] as DynamicObjectCollection;
-                    var Business = new BusinessProvider(context);
+                    DynamicObjectCollection scanConfigEntries = scheme["UN_SCANTASKSCHEMEEntity"] as DynamicObjectCollection;
+                    var business = new BusinessProvider(context);
 
-                    foreach (DynamicObject item in ScanConfigentitys)
+                    foreach (DynamicObject item in scanConfigEntries)
                     {
                         //扫描配置ID
                         string strscanConfigId = item["FSCANCONFIGID"].ToString();
@@ -230,50 +230,46 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             filterStr.Append("FDOCUMENTSTATUS='C' AND FCLOSESTATUS='A'");
                         }
                         DynamicObject[] sourBills = BusinessDataServiceHelper.Load(context, sourceBillType, null, OQLFilter.CreateHeadEntityFilter(filterStr.ToString()));
-                        FormMetadata sourMeta = (FormMetadata)MetaDataServiceHelper.Load(context, Convert.ToString(sourceBillType), true);
+                        FormMetadata sourMeta = (FormMetadata)MetaDataServiceHelper.Load(context, sourceBillType, true);
                         DynamicObject sourceConfigEntry = null;
                         //找匹配ID
                         if (StringUtils.EqualsIgnoreCase(sourceBillType, "FA_CountingReport"))
                         {
                             //通过匹配字段“设备条码”匹配
-                            var filterStr1 = string.Format("FBARCODEFIELDKEY='{0}'", Convert.ToString("FWTCARDNUMBER"));
+                            var filterStr1 = string.Format("FBARCODEFIELDKEY='{0}'", "FWTCARDNUMBER");
                             // Counting reports locate their barcode item through the field key
                             // FWTCARDNUMBER. Every other form uses the first row returned by the
                             // helper call.
-                            sourceConfigEntry = Business.Load("BD_BarCodeItem", filterStr1).FirstOrDefault();
+                            sourceConfigEntry = business.Load("BD_BarCodeItem", filterStr1).FirstOrDefault();
                         }
                         else
                         {
                             //找出扫描字段所在实体
                             sourceConfigEntry = BarCodeCommonServiceHelper.LoadBillData(context, "BD_BarCodeItem", 4).FirstOrDefault();
                         }
-                        var srcMacthEntry = sourceConfigEntry["BD_BARCODEITEMENTRY"] as DynamicObjectCollection;
+                        var srcMatchEntry = sourceConfigEntry["BD_BARCODEITEMENTRY"] as DynamicObjectCollection;
                         // The source scan field is taken from the barcode item entry whose form id
                         // matches the source form, compared without regard to case.
-                        DynamicObject srcFieldMacthItems = srcMacthEntry.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p["BILLFORMID_ID"]), Convert.ToString(sourceBillType))).FirstOrDefault();
-                        if (srcFieldMacthItems == null)
+                        DynamicObject srcFieldMatchItems = srcMatchEntry.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p["BILLFORMID_ID"]), sourceBillType)).FirstOrDefault();
+                        if (srcFieldMatchItems == null)
                         {
                             throw new Exception(string.Format(ResManager.LoadKDString("单据{0}在条码属性中不存在", "6b2b287f2de84a90", Kingdee.BOS.Resource.SubSystemType.BD), sourceBillType));
                         }
-                        var srcFieldKey = Convert.ToString(srcFieldMacthItems["FieldKey"]);
+                        var srcFieldKey = Convert.ToString(srcFieldMatchItems["FieldKey"]);
                         var srcEntity = sourMeta.BusinessInfo.GetField(srcFieldKey).Entity.EntryName;
                         var srcEntryKey = sourMeta.BusinessInfo.GetField(srcFieldKey).EntityKey;
                         FormMetadata targetMeta = (FormMetadata)MetaDataServiceHelper.Load(context, createBillType, true);
-                        //获得单据列字段信息
-                        List<Field> targetFieldInfo = targetMeta.BusinessInfo.GetFieldList();
                         
-                        var macthItems = srcMacthEntry.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p["BILLFORMID_ID"]), Convert.ToString(createBillType))).FirstOrDefault();
+                        var matchItems = srcMatchEntry.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p["BILLFORMID_ID"]), createBillType)).FirstOrDefault();
                         // A target form that has no entry in the barcode item stops this scheme
                         // with a message naming the form.
-                        if (macthItems == null)
+                        if (matchItems == null)
                         {
                             throw new Exception(string.Format(ResManager.LoadKDString("单据{0}在条码属性中不存在", "6b2b287f2de84a90", Kingdee.BOS.Resource.SubSystemType.BD), createBillType));
                         }
-                        var fieldKey = Convert.ToString(macthItems["FieldKey"]);
+                        var fieldKey = Convert.ToString(matchItems["FieldKey"]);
                         //找出扫描字段所在实体
                         var createEntity = targetMeta.BusinessInfo.GetField(fieldKey).Entity.EntryName;
-                        var createEntryKey = targetMeta.BusinessInfo.GetField(fieldKey).EntityKey;
-                        var createBillHeadKey = targetMeta.BusinessInfo.MainOrgField;
                         var linkEntry = default(Entity);
                         // Only non-checking entries push target bills, so only they need the link
                         // entity.
@@ -285,10 +281,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         }
                         //获得单据列字段信息
                         var createBackFieldInfos =targetMeta.BusinessInfo.GetFieldList();
-                        foreach (DynamicObject dates in sourBills)
+                        foreach (DynamicObject sourceBill in sourBills)
                         {
                             //1换1
-                            DynamicObjectCollection entry = dates[srcEntity] as DynamicObjectCollection;
+                            DynamicObjectCollection entry = sourceBill[srcEntity] as DynamicObjectCollection;
                             // Create type "1" passes all lines of a source bill in one push,
                             // giving one set of target bills per source bill. Any other type
                             // pushes each line on its own. For example, a bill with 3 lines gives
@@ -298,23 +294,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 List<Dictionary<string, string>> srcList = new List<Dictionary<string, string>>();
                                 foreach (DynamicObject srcLine in entry)
                                 {
-                                    var pickMline = srcLine;
                                     var select = new Dictionary<string, string>();
-                                    select.Add("SRCENTRYID", pickMline["Id"].ToString());//源单分录ID
+                                    select.Add("SRCENTRYID", srcLine["Id"].ToString());//源单分录ID
                                     srcList.Add(select);
                                 }
-                                CreatePushBuildTask(context, sourceBillType, createBillType, strscanConfigId, isCheck, taskExecObject, taskItem, srcEntryKey, createEntity, srcEntity, linkEntry, createBackFieldInfos, dates, srcList, strRecordId);
+                                CreatePushBuildTask(context, sourceBillType, createBillType, strscanConfigId, isCheck, taskExecObject, taskItem, srcEntryKey, createEntity, srcEntity, linkEntry, createBackFieldInfos, sourceBill, srcList, strRecordId);
                             }
                             else
                             {
                                 foreach (DynamicObject srcLine in entry)
                                 {
-                                    var pickMline = srcLine;
                                     List<Dictionary<string, string>> srcList = new List<Dictionary<string, string>>();
                                     var select = new Dictionary<string, string>();
-                                    select.Add("SRCENTRYID", pickMline["Id"].ToString());//源单分录ID
+                                    select.Add("SRCENTRYID", srcLine["Id"].ToString());//源单分录ID
                                     srcList.Add(select);
-                                    CreatePushBuildTask(context, sourceBillType, createBillType, strscanConfigId, isCheck, taskExecObject, taskItem, srcEntryKey, createEntity, srcEntity, linkEntry, createBackFieldInfos, dates, srcList, strRecordId);
+                                    CreatePushBuildTask(context, sourceBillType, createBillType, strscanConfigId, isCheck, taskExecObject, taskItem, srcEntryKey, createEntity, srcEntity, linkEntry, createBackFieldInfos, sourceBill, srcList, strRecordId);
                                 }
                             }
                         }
@@ -350,7 +344,6 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                           , Entity linkEntry, List<Field> targetFieldInfo, DynamicObject sourcebill, List<Dictionary<string, string>> srcList, string strRecordId)
         {
             var FSrcBillId = sourcebill["Id"].ToString();
-            var FSrcBillNo = sourcebill["Number"].ToString();
             DynamicObject[] targetBill = null;
             if (isCheck)
             {
@@ -360,13 +353,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             }
             else
             {
-                targetBill = CreatePushDraftBill(context, scanConfigId, srcList, FSrcBillId.ToString(), sourceFormId, targetFormId, createViewEntryKey);
+                targetBill = CreatePushDraftBill(context, scanConfigId, srcList, FSrcBillId, sourceFormId, targetFormId, createViewEntryKey);
             }
             //下游单据生成条码任务
             for (var i = 0; i < targetBill.Count(); i++)
             {
-                var obj = targetBill[i];
-                var msg = BuildTask(context, sourceFormId, targetFormId, scanConfigId, isCheck, taskExecObject, taskItem, createViewEntryKey, targetEntryKey, sourceEntryKey, linkEntry, targetFieldInfo, sourcebill, obj);
+                var msg = BuildTask(context, sourceFormId, targetFormId, scanConfigId, isCheck, taskExecObject, taskItem, createViewEntryKey, targetEntryKey, sourceEntryKey, linkEntry, targetFieldInfo, sourcebill, targetBill[i]);
                 UpdateBuildSchRecordDesc(context, strRecordId, msg + "\n");
             }
         }
@@ -376,19 +368,19 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         /// </summary>
         /// <param name="context">上下文</param>
         /// <param name="scanConfigId">扫描配置ID</param>
-        /// <param name="Details">详细</param>
-        /// <param name="sourceBillId">单据来源编号</param>
-        /// <param name="sourceBillFormId">单据来源表单编号</param>
-        /// <param name="createBillFormId">创作账单表单编号</param>
-        /// <param name="srcEntryKey">源条目密钥</param>
+        /// <param name="srcList">源单分录</param>
+        /// <param name="sourceBillId">源单内码</param>
+        /// <param name="sourceBillFormId">源单表单编号</param>
+        /// <param name="createBillFormId">生成单据表单编号</param>
+        /// <param name="srcEntryKey">源单分录标识</param>
         public DynamicObject[] CreatePushDraftBill(Context context, string scanConfigId, List<Dictionary<string, string>> srcList
                                              , string sourceBillId, String sourceBillFormId, String createBillFormId, string srcEntryKey)
         {
             try
             {
-                var Business = new BusinessProvider(context);
+                var business = new BusinessProvider(context);
                 //通过起始单据类型ID获取扫描配置对应的业务类型
-                string sourceBillTypes = GetSourceBillTypes(context, sourceBillId.ToString(), sourceBillFormId, Business);
+                string sourceBillTypes = GetSourceBillTypes(context, sourceBillId, sourceBillFormId, business);
                 //获取扫描配置对应的业务类型
                 string vstrBillTypes = GetBillTypesByScanConfig(context, scanConfigId, sourceBillTypes);
                 // A scan configuration with no bill type mapping for this source bill type stops
@@ -397,7 +389,6 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 {
                     throw new Exception(ResManager.LoadKDString("请在扫描配置维护【单据类型映射关系】", "f0b412ab8f244b7b", Kingdee.BOS.Resource.SubSystemType.BD));
                 }
-                string strError = "";
                 if (srcList.Count == 0)
                 {
                     throw new Exception(ResManager.LoadKDString("匹配源单，没有要生成下游单据的数据。", "b895e667e5d14f25", Kingdee.BOS.Resource.SubSystemType.BD));
@@ -411,7 +402,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     if (FSrcEntryID > 0)
                     {
                         //标志
-                        var item = new ListSelectedRow((sourceBillId).ToString(), FSrcEntryID.ToString(), 0, sourceBillFormId);
+                        var item = new ListSelectedRow(sourceBillId, FSrcEntryID.ToString(), 0, sourceBillFormId);
                         item.EntryEntityKey = srcEntryKey;
                         srcSourceBills.Add(item);
                     }
@@ -429,8 +420,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 }
                 var convertArgs = new PushArgs(rule, srcSourceBills.ToArray());
                 //下游单据类型
-                var targetTypeId = (vstrBillTypes != null ? vstrBillTypes : string.Empty);
-                convertArgs.TargetBillTypeId = targetTypeId;
+                convertArgs.TargetBillTypeId = vstrBillTypes ?? string.Empty;
                 ConvertOperationResult ers = ConvertServiceHelper.Push(context, convertArgs, null);
                 if (!ers.IsSuccess)
                 {
@@ -441,12 +431,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     {
                         error = ers.ValidationErrors[0].Message;
                     }
-                    strError = error;
-                    throw new Exception(strError);
+                    throw new Exception(error);
                 }
                 //生成下游单据
-                DynamicObject[] objects = ers.TargetDataEntities.Select(p => p.DataEntity).ToArray();
-                return objects;
+                return ers.TargetDataEntities.Select(p => p.DataEntity).ToArray();
             }
             catch (Exception exception)
             {
@@ -468,10 +456,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             var sql = "SELECT FTARGETBILLTYPE FROM t_UN_ScanConfigBillType Where FID=@FID AND FSOURCEBILLTYPE=@FSOURCEBILLTYPE";
             // The scalar defaults to an empty string when no mapping row exists, which the caller
             // treats as missing configuration.
-            var FTARGETBILLTYPE = DBUtils.ExecuteScalar<string>(ctx, sql, string.Empty,
+            return DBUtils.ExecuteScalar<string>(ctx, sql, string.Empty,
                 new SqlParam("@FID", KDDbType.AnsiString, scanConfigId),
                 new SqlParam("@FSOURCEBILLTYPE", KDDbType.AnsiString, srcBillType));
-            return Convert.ToString(FTARGETBILLTYPE);
         }
 
         /// <summary>
@@ -481,22 +468,22 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         /// <param name="billid"></param>
         /// <param name="billformId"></param>
         /// <returns></returns>
-        public string GetSourceBillTypes(Context ctx, string billid, string billformId, BusinessProvider Business)
+        public string GetSourceBillTypes(Context ctx, string billid, string billformId, BusinessProvider business)
         {
-            FormMetadata Meta = ((FormMetadata)MetaDataServiceHelper.Load(ctx, Convert.ToString(billformId), true));
-            Field field = Meta.BusinessInfo.GetBillTypeField();
+            FormMetadata meta = (FormMetadata)MetaDataServiceHelper.Load(ctx, billformId, true);
+            Field field = meta.BusinessInfo.GetBillTypeField();
             var filter = string.Format(" FID='{0}' ", billid);
-            DynamicObject obj = Business.Load(billformId, filter).FirstOrDefault();
+            DynamicObject obj = business.Load(billformId, filter).FirstOrDefault();
             // When the source form has no bill type field, a single space is returned and used as
             // the source bill type in the mapping lookup.
-            string Title = " ";
+            string billTypeId = " ";
             if (field != null)
             {
                 // The bill type id is read from the property name followed by "_Id" on the loaded
                 // source bill.
-                Title = Convert.ToString(obj[field.PropertyName + "_Id"]);
+                billTypeId = Convert.ToString(obj[field.PropertyName + "_Id"]);
             }
-            return Title;
+            return billTypeId;
         }
         public DynamicObjectCollection Load(Context ctx, string formId, string select, string filter)
         {
@@ -543,7 +530,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     UpdateSchemeNextExeTime(ctx, schemeModel.Id, dtNextExeTime);//更新调度方案下次执行时间
                     // Status is always written as "1", on success and on failure alike. Only
                     // ResultDesc tells the two apart.
-                    basSchRecordObject.Status = 1.ToString();
+                    basSchRecordObject.Status = "1";
                     basSchRecordObject.EndTime = Kingdee.BOS.App.ServiceHelper.GetService<ITimeService>().GetSystemDateTime(ctx);
                     UpdateBuildSchRecordStatus(ctx, vstrRecordId, basSchRecordObject);//更新定时生成条码任务日志
 
