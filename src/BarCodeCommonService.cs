@@ -42,14 +42,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         public DynamicObject[] GetBarCodeRuleById(Context ctx, long barcodeRuleId)
         {
             FormMetadata meta = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeRule", true);
-            DynamicObjectType objName = meta.BusinessInfo.GetDynamicObjectType();
-            DynamicObjectCollection list = new DynamicObjectCollection(objName);
+            DynamicObjectType objType = meta.BusinessInfo.GetDynamicObjectType();
 
             // The result is empty rather than null when no rule has this ID, as far as the shown
             // code relies on it.
-            DynamicObject[] rules = BusinessDataServiceHelper.Load(ctx, new object[] { barcodeRuleId }, objName);
-
-            return rules;
+            return BusinessDataServiceHelper.Load(ctx, new object[] { barcodeRuleId }, objType);
         }
 
         /// <summary>
@@ -59,12 +56,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         public DynamicObject[] LoadBillData(Context ctx, string bill, int id)
         {
             FormMetadata meta = (FormMetadata)MetaDataServiceHelper.Load(ctx, bill, true);
-            DynamicObjectType objName = meta.BusinessInfo.GetDynamicObjectType();
-            DynamicObjectCollection list = new DynamicObjectCollection(objName);
+            DynamicObjectType objType = meta.BusinessInfo.GetDynamicObjectType();
 
-            DynamicObject[] rules = BusinessDataServiceHelper.LoadFromCache(ctx, new object[] { id }, objName);
-
-            return rules;
+            return BusinessDataServiceHelper.LoadFromCache(ctx, new object[] { id }, objType);
         }
 
         /// <summary>
@@ -333,11 +327,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 // property, so the result is the lot text instead of the referenced object.
                 if (field is LotField && ((LotField)field).InputModel != LotField.Enum_InputModel.Manual)
                 {
-                    fieldValue = Convert.ToString(entity[field.PropertyName + ("_Text")]);
+                    fieldValue = Convert.ToString(entity[field.PropertyName + "_Text"]);
                 }
                 else
                 {
-                    fieldValue = field.DynamicProperty.GetValue((DynamicObject)entity);
+                    fieldValue = field.DynamicProperty.GetValue(entity);
                 }
 
             }
@@ -454,10 +448,6 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 dict = new Dictionary<long, DynamicObject>();
                 setParametersCache(ctx, category, dict);
             }
-            else
-            {
-                dict = result as Dictionary<long, DynamicObject>;
-            }
             return dict;
         }
 
@@ -521,11 +511,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         public int GetCheckNumByRuleId(Context ctx, long ruleId)
         {
             // Returns 0 when the rule does not exist, as passed to ExecuteScalar as the default.
-            int num = 0;
             string sSql = string.Format(@" SELECT FCHECKNUM FROM T_BD_BARCODERULE WHERE FID = {0} ", ruleId);
 
-            num = DBUtils.ExecuteScalar<int>(ctx, sSql, 0);
-            return num;
+            return DBUtils.ExecuteScalar<int>(ctx, sSql, 0);
         }
 
         /// <summary>
@@ -560,10 +548,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 {
                     String sTemplateId = DBReaderUtils.GetString(dr, "FId");
                     String sTemplateName = DBReaderUtils.GetString(dr, "FName");
-                    String sTemplatePackageID = DBReaderUtils.GetString(dr, "fpackageid");
 
-                    // The template ID serves as both EnumId and Value; the package ID that is read
-                    // is not used.
+                    // The template ID serves as both EnumId and Value.
                     EnumItem enumItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
                     enumItem.EnumId = sTemplateId;
                     enumItem.Value = sTemplateId;
@@ -606,7 +592,6 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 {
                     String sTemplateId = DBReaderUtils.GetString(dr, "FId");
                     String sTemplateName = DBReaderUtils.GetString(dr, "FName");
-                    String sTemplatePackageID = DBReaderUtils.GetString(dr, "fpackageid");
 
                     EnumItem enumItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
                     enumItem.EnumId = sTemplateId;
@@ -631,11 +616,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             #region Sql
             // Returns a rule that is checked for this bill, audited (C) and not disabled (A). If
             // several match, the value ExecuteScalar picks is returned, and 0 when none match.
-            int ruleId = 0;
             string strsql = @"SELECT DISTINCT T.FID  FROM T_BD_BARCODERULETOBILL TB
                                          INNER JOIN T_BD_BARCODERULE T ON TB.FID = T.FID
                                          WHERE FBILLID = @FBILLID AND FISCHECK = '1' AND FDOCUMENTSTATUS = 'C' AND FFORBIDSTATUS = 'A' ";
-            ruleId = DBUtils.ExecuteScalar<int>(ctx, strsql, 0, new SqlParam("@FBILLID", KDDbType.String, formId));
+            int ruleId = DBUtils.ExecuteScalar<int>(ctx, strsql, 0, new SqlParam("@FBILLID", KDDbType.String, formId));
 
             #endregion
 
@@ -735,34 +719,32 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// 更新条码规则明细中选择过当前单据的其他规则的当前单据
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="dBilllList"></param>
+        /// <param name="dBillList"></param>
         /// <returns></returns>
-        public bool UpdateDefFormToRule(Context ctx, Dictionary<int, List<string>> dBilllList)
+        public bool UpdateDefFormToRule(Context ctx, Dictionary<int, List<string>> dBillList)
         {
             // Clears FISCHECK on the listed bills for each rule, using one MERGE statement per
             // rule with numbered parameters.
-            bool isSuccess = true;
-            List<int> lRuleIds = new List<int>();
-            lRuleIds = dBilllList.Select(p => p.Key).ToList();
+            List<int> lRuleIds = dBillList.Select(p => p.Key).ToList();
             StringBuilder sbSql = new StringBuilder();
 
             List<SqlParam> list = new List<SqlParam>();
             int index = 1;
             foreach (int ruleId in lRuleIds)
             {
-                sbSql.Append(GetUpdateSql(ruleId, dBilllList, index));
-                list.Add(new SqlParam("@FID" + index.ToString(), KDDbType.Int32, ruleId));
-                list.Add(new SqlParam("@FBILLID" + index.ToString(), KDDbType.udt_varchartable, dBilllList[ruleId].Distinct().ToArray()));
+                sbSql.Append(GetUpdateSql(ruleId, dBillList, index));
+                list.Add(new SqlParam("@FID" + index, KDDbType.Int32, ruleId));
+                list.Add(new SqlParam("@FBILLID" + index, KDDbType.udt_varchartable, dBillList[ruleId].Distinct().ToArray()));
                 index++;
             }           
 
             DBUtils.Execute(ctx, sbSql.ToString(), list);
-            return isSuccess;
+            return true;
         }
 
-        private string GetUpdateSql(int ruleId, Dictionary<int, List<string>> dBilllList, int index)
+        private string GetUpdateSql(int ruleId, Dictionary<int, List<string>> dBillList, int index)
         {
-            string strSql = string.Format(@"
+            return string.Format(@"
             MERGE INTO T_BD_BARCODERULETOBILL IT
             USING (SELECT FENTRYID FROM T_BD_BARCODERULETOBILL T
 		            INNER JOIN table(fn_StrSplit({0},',',2)) T1 ON T.FBILLID = T1.FID
@@ -770,9 +752,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             ON (IT.FENTRYID = IT2.FENTRYID) WHEN MATCHED
             THEN UPDATE
             SET IT.FISCHECK = '0' ;
-            ", "@FBILLID" + index.ToString(), "@FID" + index.ToString());
-
-            return strSql;
+            ", "@FBILLID" + index, "@FID" + index);
         }
 
         /// <summary>
@@ -885,14 +865,14 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             // For each rule, clears the separator on the entry with the highest FSEQ among the
             // code-item entries (FCODEITEM = '1'), so the last code segment has no trailing
             // separator.
-            string strSql = string.Format(@"
+            string strSql = @"
             MERGE INTO T_BD_BARCODERULEENTRY IT
             USING (SELECT T.FID,MAX(FSEQ) AS  FSEQ FROM T_BD_BARCODERULEENTRY T
 		            INNER JOIN TABLE(fn_StrSplit(@FID,',',1)) T1 ON T.FID = T1.FID
 		            WHERE FCODEITEM = '1' GROUP BY T.FID )IT2
             ON (IT.FID = IT2.FID AND IT.FSEQ = IT2.FSEQ) WHEN MATCHED
             THEN UPDATE
-            SET IT.FSEPERATOR = '' ;", "");
+            SET IT.FSEPERATOR = '' ;";
             List<SqlParam> sqlParams = new List<SqlParam>();
             sqlParams.Add(new SqlParam("@FID", KDDbType.udt_inttable, ruleids.ToArray()));
             // Returns false when no row changed, which also covers rules that have no code-item
@@ -943,8 +923,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             StringBuilder strSql = new StringBuilder();
             strSql.Append(@"SELECT FBARCODEINVSTATUS From T_BD_BARCODEMAIN WHERE FBARCODE=@FBARCODE;");
             // Returns an empty string when the barcode is not in T_BD_BARCODEMAIN.
-            string result = DBUtils.ExecuteScalar<string>(ctx, strSql.ToString(), string.Empty, new SqlParam("@FBARCODE", KDDbType.String, barCode));
-            return result;
+            return DBUtils.ExecuteScalar<string>(ctx, strSql.ToString(), string.Empty, new SqlParam("@FBARCODE", KDDbType.String, barCode));
         }
         /// <summary>
         /// 是否第一次入库再出库
@@ -976,17 +955,14 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             {
                 String strSql = "SELECT TOP 1 FBILLFORMID FROM t_UN_SCANRSHead WHERE FBARCODE=@FBARCODE ORDER BY FBizDate DESC";
 
-                SqlParam paras = new SqlParam("@FBARCODE", KDDbType.String, barCode);
-
-                bfid = DBUtils.ExecuteScalar<string>(ctx, strSql, string.Empty, new SqlParam[] { paras });
+                bfid = DBUtils.ExecuteScalar<string>(ctx, strSql, string.Empty, new SqlParam("@FBARCODE", KDDbType.String, barCode));
 
             }
             else
             {
                 String strSql = " SELECT FBILLFORMID FROM (SELECT ROW_NUMBER() OVER (ORDER BY FBIZDATE DESC) RNO, FBILLFORMID FROM t_UN_SCANRSHead WHERE FBARCODE=@FBARCODE)WHERE RNO <= 1  ORDER BY FBILLFORMID ";
 
-                SqlParam paras = new SqlParam("@FBARCODE", KDDbType.String, barCode);
-                bfid = DBUtils.ExecuteScalar<string>(ctx, strSql, string.Empty, new SqlParam[] { paras });
+                bfid = DBUtils.ExecuteScalar<string>(ctx, strSql, string.Empty, new SqlParam("@FBARCODE", KDDbType.String, barCode));
 
             }
 
@@ -1052,8 +1028,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             // compared with stockLocNumber.
             Dictionary<string, string> dic = new Dictionary<string, string>();
 
-            long y = 0;
-            string s1 = string.Empty;
+            long joinIndex = 0;
+            string locNumberExpr = string.Empty;
 
             string sSql = string.Format(@"select FFLEXID from T_BD_STOCKFLEXITEM where FSTOCKID={0}",lStockID);
             using (IDataReader dr = DBUtils.ExecuteReader(ctx, sSql))
@@ -1072,31 +1048,30 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                                 left join T_BAS_FLEXVALUESDETAIL t1 on t.FSTOCKLOCID=t1.FID");
  
 
-            foreach (string a in dic.Values)
+            foreach (string flexColumn in dic.Values)
             {
-                y++;
-                strb.AppendFormat(" LEFT JOIN T_BAS_FLEXVALUESENTRY v{0} on t1.{1}=v{2}.FENTRYID",y,a,y);
+                joinIndex++;
+                strb.AppendFormat(" LEFT JOIN T_BAS_FLEXVALUESENTRY v{0} on t1.{1}=v{2}.FENTRYID",joinIndex,flexColumn,joinIndex);
 
-                s1 += string.Format("v{0}.FNumber+", y);
+                locNumberExpr += string.Format("v{0}.FNumber+", joinIndex);
             }
             strb.AppendFormat(" Where t.FSTOCKID={0}",lStockID);
 
             List<SqlParam> paras = new List<SqlParam>();
             // With no flex dimensions no location filter is added, so the result is whichever
             // location of the stock the query returns first, or 0 when the stock has none.
-            if (s1.Length > 0)
+            if (locNumberExpr.Length > 0)
             {
-                s1 = s1.Substring(0, s1.Length - 1);
-                strb.AppendFormat(" AND {0}=@FSTOCKLOCNUMBER",s1);
+                locNumberExpr = locNumberExpr.Substring(0, locNumberExpr.Length - 1);
+                strb.AppendFormat(" AND {0}=@FSTOCKLOCNUMBER",locNumberExpr);
                 paras.Add(new SqlParam("@FSTOCKLOCNUMBER", KDDbType.String, stockLocNumber));
             }
             #endregion
 
             // Returns 0 when no location matches.
-            long FStockLocId = DBUtils.ExecuteScalar<long>(ctx, strb.ToString(), 0, paras.ToArray());
-            Logger.Info("BarCodeCommonService GetStockLocIDByStockID", "result:" + FStockLocId + "SQL:" + strb.ToString());
-            long StockLocId = Convert.ToInt64(FStockLocId);
-            return StockLocId;
+            long stockLocId = DBUtils.ExecuteScalar<long>(ctx, strb.ToString(), 0, paras.ToArray());
+            Logger.Info("BarCodeCommonService GetStockLocIDByStockID", "result:" + stockLocId + "SQL:" + strb.ToString());
+            return stockLocId;
         }
 
 
