@@ -40,22 +40,14 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// <returns>解析后的数据包</returns>
         public DynamicObject ExplainBarCode(Context ctx, string barcode, long barcodeRule, string billTypeName, string billNo)
         {
-            DateTime P1 = DateTime.Now;
-            DateTime P2 = DateTime.Now;
-
-            P1 = DateTime.Now;
             // 条码扫描的BarCodeRule元数据
-            FormMetadata BarCodeMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeScan");
+            FormMetadata scanMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeScan");
             // 获取条码扫描的解析后的明细行的BarCodeRule元数据，用于保存后续的解析结果
-            Entity entity = BarCodeMetaData.BusinessInfo.GetEntity("FScanDetailEntity");
-            List<Kingdee.BOS.Core.Metadata.FieldElement.Field> fields = BarCodeMetaData.BusinessInfo.GetFieldList();
+            Entity entity = scanMetaData.BusinessInfo.GetEntity("FScanDetailEntity");
             // 当前动态元数据
             DynamicObjectType objType = entity.DynamicObjectType;
             // 保存解析结果的分录
             DynamicObject doResult = new DynamicObject(objType);
-            P2 = DateTime.Now;
-
-            TimeSpan ts = P2 - P1;
 
             // 是否主档存在
             bool isExistInMainFile = false;
@@ -68,48 +60,34 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
             try
             {
-                P1 = DateTime.Now;
-
                 // 先在主档里面查找
                 // 校验条码
                 string strWhere = string.Format("FBarCode = '{0}' and FForbidStatus = 'A'", (barcode ?? string.Empty).Replace("'", "''"));
                 OQLFilter filter = OQLFilter.CreateHeadEntityFilter(strWhere);
 
-                DynamicObject[] doMaterials = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadFromCache(ctx, "BD_BarCodeMainFile", null, filter);
+                DynamicObject[] doMainFiles = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadFromCache(ctx, "BD_BarCodeMainFile", null, filter);
 
-                P2 = DateTime.Now;
-                ts = P2 - P1;
-
-
-                DynamicObject doMaterial = null;
+                DynamicObject doMainFile = null;
                 // A barcode may exist under several rules. One hit is used directly, and several
                 // hits are narrowed by the caller's rule.
-                if (doMaterials.Length == 1)
+                if (doMainFiles.Length == 1)
                 {
-                    doMaterial = doMaterials.FirstOrDefault();
+                    doMainFile = doMainFiles.FirstOrDefault();
                 }
-                else if (doMaterials.Length > 0 && barcodeRule != 0)
+                else if (doMainFiles.Length > 0 && barcodeRule != 0)
                 {
-                    P1 = DateTime.Now;
-
                     strWhere = string.Format("{0} and FBarCodeRule = {1}", strWhere, barcodeRule);
                     filter = OQLFilter.CreateHeadEntityFilter(strWhere);
                     // 设置解析规则
-                    doMaterial = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadFromCache(ctx, "BD_BarCodeMainFile", null, filter).FirstOrDefault();
-
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    doMainFile = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadFromCache(ctx, "BD_BarCodeMainFile", null, filter).FirstOrDefault();
                 }
 
                 // 存在条码主档
-                if (doMaterial != null)
+                if (doMainFile != null)
                 {
-                    P1 = DateTime.Now;
-
-                    foreach (var p in doMaterial.DynamicObjectType.Properties)
+                    foreach (DynamicProperty dyProp in doMainFile.DynamicObjectType.Properties)
                     {
-                        DynamicProperty dyProp = p;
-                        object propValue = dyProp.GetValue(doMaterial);
+                        object propValue = dyProp.GetValue(doMainFile);
                         // Int32 zeros mean an unset id or value, so they are skipped and do not
                         // overwrite the target's defaults.
                         if (propValue is Int32)
@@ -127,20 +105,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         }
                     }
                     isExistInMainFile = true;
-
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
                 }
                 else
                 { // 主档没有的话，走解析规则
-                    P1 = DateTime.Now;
-
-                    FormMetadata mainFileFormMeataData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeMainFile");
-
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
-
-                    P1 = DateTime.Now;
+                    FormMetadata mainFileFormMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeMainFile");
 
                     // A trailing "<number>" suffix names the parsing rule explicitly, e.g.
                     // "ABC123<R01>" (length 11, '<' at 6): len = 11 - 6 - 2 = 3 gives "R01" and
@@ -153,7 +121,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         if (startIndex > 0)
                         {
                             int len = bkBarcode.Length - startIndex - 2;
-                            string ruleNumber = Convert.ToString(bkBarcode.Substring(startIndex + 1, len));
+                            string ruleNumber = bkBarcode.Substring(startIndex + 1, len);
                             // ExecuteScalar defaults to 0, so an unknown rule number leaves
                             // barcodeRule at 0 and falls through to dynamic explanation.
                             barcodeRule = GetCodeRuleIdByNumber(ctx, ruleNumber);
@@ -166,7 +134,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     // tried.
                     if (barcodeRule == 0)
                     {   // 检查条码规则是否存在
-                        if (doMaterials.Length > 1)
+                        if (doMainFiles.Length > 1)
                         {
                             throw new BarCodeExplainException(ResManager.LoadKDString("在条码主档中存在多条相同的条码，请指定条码规则。",
                                                   "0011022000003280", SubSystemType.BD));
@@ -175,7 +143,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     }
                     else
                     {
-                        AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMeataData, billNo, ref exception);
+                        AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMetaData, billNo, ref exception);
                         if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(exception))
                         {
                             throw new BarCodeExplainException(exception);
@@ -210,7 +178,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             if (barcodeRule == 0)
                             {
                                 // 检查条码规则是否存在
-                                if (doMaterials.Length > 1)
+                                if (doMainFiles.Length > 1)
                                 {
                                     throw new BarCodeExplainException(ResManager.LoadKDString("在条码主档中存在多条相同的条码，请指定条码规则。",
                                                           "0011022000003280", SubSystemType.BD));
@@ -218,7 +186,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                                 throw new BarCodeExplainException(ResManager.LoadKDString("不存在条码主档，请输入条码规则进行动态解析！",
                                                       "0011022000003172", SubSystemType.BD));
                             }
-                            AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMeataData, billNo, ref exception);
+                            AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMetaData, billNo, ref exception);
                             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(exception))
                             {
                                 errorMessage = string.Empty;
@@ -234,19 +202,14 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         }
                     }
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
-
-                    P1 = DateTime.Now;
                     // 非主档解析成功的话，则将解析的结果回写到条码主档里面
                     if (ruleEnum == BarCodeExplainTypeEnum.Rule && !isExistInMainFile && doResult != null)
                     {
-                        Entity billEntity = mainFileFormMeataData.BusinessInfo.GetEntity("FBillHead");
+                        Entity billEntity = mainFileFormMetaData.BusinessInfo.GetEntity("FBillHead");
                         DynamicObject billHeadDO = new DynamicObject(billEntity.DynamicObjectType);
 
-                        foreach (var p in doResult.DynamicObjectType.Properties)
+                        foreach (DynamicProperty dyProp in doResult.DynamicObjectType.Properties)
                         {
-                            DynamicProperty dyProp = p;
                             object propValue = dyProp.GetValue(doResult);
                             if (propValue is Int32)
                             {
@@ -269,24 +232,16 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         BarCodeCommonService service = new BarCodeCommonService();
                         service.SaveBarCodeMainFile(ctx, billHeadDO);
                     }
-
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
                 }
 
-                P1 = DateTime.Now;
-
                 // 加载动态对象中绑定的参考对象
-                IDBService service2 = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+                IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
                 DynamicObjectCollection objs = new DynamicObjectCollection(objType);
                 objs.Add(doResult);
                 // Fills the referenced base-data objects, such as material or stock, from their
                 // ids so the returned entry is complete. This runs for both the master-file path
                 // and the rule path.
-                service2.LoadReferenceObject(ctx, objs.ToArray(), objType, true);
-
-                P2 = DateTime.Now;
-                ts = P2 - P1;
+                dbService.LoadReferenceObject(ctx, objs.ToArray(), objType, true);
             }
             catch (BarCodeExplainException ex)
             {
@@ -310,22 +265,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// <returns>解析后的数据包</returns>
         public DynamicObject ExplainBarCode_New(Context ctx, string barcode, long barcodeRule, string billTypeName, string billNo, ref long barcodeRuleID)
         {
-            DateTime P1 = DateTime.Now;
-            DateTime P2 = DateTime.Now;
+            DateTime stepStart = DateTime.Now;
+            DateTime stepStop = DateTime.Now;
 
-            P1 = DateTime.Now;
+            stepStart = DateTime.Now;
             // 条码扫描的BarCodeRule元数据
-            FormMetadata BarCodeMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeScan");
+            FormMetadata scanMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeScan");
             // 获取条码扫描的解析后的明细行的BarCodeRule元数据，用于保存后续的解析结果
-            Entity entity = BarCodeMetaData.BusinessInfo.GetEntity("FScanDetailEntity");
-            List<Kingdee.BOS.Core.Metadata.FieldElement.Field> fields = BarCodeMetaData.BusinessInfo.GetFieldList();
+            Entity entity = scanMetaData.BusinessInfo.GetEntity("FScanDetailEntity");
             // 当前动态元数据
             DynamicObjectType objType = entity.DynamicObjectType;
             // 保存解析结果的分录
             DynamicObject doResult = new DynamicObject(objType);
-            P2 = DateTime.Now;
+            stepStop = DateTime.Now;
 
-            TimeSpan ts = P2 - P1;
+            TimeSpan ts = stepStop - stepStart;
             Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 获取BARCODE_SCAN_BILLNAME FormMetadata",
                 "f4627f92f56a45d8", SubSystemType.SCM),
                     string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
@@ -341,7 +295,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
             try
             {
-                P1 = DateTime.Now;
+                stepStart = DateTime.Now;
 
                 // 先在主档里面查找
                 // 校验条码
@@ -350,45 +304,44 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
                 // Unlike ExplainBarCode, this variant reads the master file with Load rather than
                 // LoadFromCache.
-                DynamicObject[] doMaterials = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(ctx, "BD_BarCodeMainFile", null, filter);
+                DynamicObject[] doMainFiles = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(ctx, "BD_BarCodeMainFile", null, filter);
 
-                P2 = DateTime.Now;
-                ts = P2 - P1;
+                stepStop = DateTime.Now;
+                ts = stepStop - stepStart;
                 Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 主档解析 doMaterials",
                     "4af2b4b9b5644475", SubSystemType.SCM),
                         string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
 
 
-                DynamicObject doMaterial = null;
-                if (doMaterials.Length == 1)
+                DynamicObject doMainFile = null;
+                if (doMainFiles.Length == 1)
                 {
-                    doMaterial = doMaterials.FirstOrDefault();
+                    doMainFile = doMainFiles.FirstOrDefault();
                 }
-                else if (doMaterials.Length > 0 && barcodeRule != 0)
+                else if (doMainFiles.Length > 0 && barcodeRule != 0)
                 {
-                    P1 = DateTime.Now;
+                    stepStart = DateTime.Now;
 
                     strWhere = string.Format("{0} and FBarCodeRule = {1}", strWhere, barcodeRule);
                     filter = OQLFilter.CreateHeadEntityFilter(strWhere);
                     // 设置解析规则
-                    doMaterial = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(ctx, "BD_BarCodeMainFile", null, filter).FirstOrDefault();
+                    doMainFile = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(ctx, "BD_BarCodeMainFile", null, filter).FirstOrDefault();
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    stepStop = DateTime.Now;
+                    ts = stepStop - stepStart;
                     Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 主档解析 doMaterials2",
                         "65b4d7882d2f4a8d", SubSystemType.SCM),
                             string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
                 }
 
                 // 存在条码主档
-                if (doMaterial != null)
+                if (doMainFile != null)
                 {
-                    P1 = DateTime.Now;
+                    stepStart = DateTime.Now;
 
-                    foreach (var p in doMaterial.DynamicObjectType.Properties)
+                    foreach (DynamicProperty dyProp in doMainFile.DynamicObjectType.Properties)
                     {
-                        DynamicProperty dyProp = p;
-                        object propValue = dyProp.GetValue(doMaterial);
+                        object propValue = dyProp.GetValue(doMainFile);
                         if (propValue is Int32)
                         {
                             int val = Convert.ToInt32(propValue);
@@ -406,32 +359,32 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
                     // When the barcode was found in the master file, the caller receives the rule
                     // it was stored under.
-                    if (DynamicObjectUtils.Contains(doMaterial, "BarCodeRule_Id"))
+                    if (DynamicObjectUtils.Contains(doMainFile, "BarCodeRule_Id"))
                     {
-                        barcodeRuleID = Convert.ToInt64(doMaterial["BarCodeRule_Id"]);
+                        barcodeRuleID = Convert.ToInt64(doMainFile["BarCodeRule_Id"]);
                     }
 
                     isExistInMainFile = true;
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    stepStop = DateTime.Now;
+                    ts = stepStop - stepStart;
                     Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 主档解析",
                         "539f42ba9c444c16", SubSystemType.SCM),
                             string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
                 }
                 else
                 { // 主档没有的话，走解析规则
-                    P1 = DateTime.Now;
+                    stepStart = DateTime.Now;
 
-                    FormMetadata mainFileFormMeataData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeMainFile");
+                    FormMetadata mainFileFormMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, "BD_BarCodeMainFile");
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    stepStop = DateTime.Now;
+                    ts = stepStop - stepStart;
                     Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 获取BARCODE_MAIN_BILLNAME FormMetadata",
                         "871f292887eb429e", SubSystemType.SCM),
                             string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
 
-                    P1 = DateTime.Now;
+                    stepStart = DateTime.Now;
 
                     // Same suffix handling as in ExplainBarCode, e.g. "ABC123<R01>" yields rule
                     // number "R01" and barcode "ABC123".
@@ -442,7 +395,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         if (startIndex > 0)
                         {
                             int len = bkBarcode.Length - startIndex - 2;
-                            string ruleNumber = Convert.ToString(bkBarcode.Substring(startIndex + 1, len));
+                            string ruleNumber = bkBarcode.Substring(startIndex + 1, len);
                             barcodeRule = GetCodeRuleIdByNumber(ctx, ruleNumber);
                             bkBarcode = bkBarcode.Substring(0, startIndex);
                         }
@@ -450,7 +403,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
                     if (barcodeRule == 0)
                     {   // 检查条码规则是否存在
-                        if (doMaterials.Length > 1)
+                        if (doMainFiles.Length > 1)
                         {
                             throw new BarCodeExplainException(ResManager.LoadKDString("在条码主档中存在多条相同的条码，请指定条码规则。",
                                                   "0011022000003280", SubSystemType.BD));
@@ -459,7 +412,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     }
                     else
                     {
-                        AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMeataData, billNo, ref exception);
+                        AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMetaData, billNo, ref exception);
                         if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(exception))
                         {
                             throw new BarCodeExplainException(exception);
@@ -490,7 +443,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             if (barcodeRule == 0)
                             {
                                 // 检查条码规则是否存在
-                                if (doMaterials.Length > 1)
+                                if (doMainFiles.Length > 1)
                                 {
                                     throw new BarCodeExplainException(ResManager.LoadKDString("在条码主档中存在多条相同的条码，请指定条码规则。",
                                                           "0011022000003280", SubSystemType.BD));
@@ -498,7 +451,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                                 throw new BarCodeExplainException(ResManager.LoadKDString("不存在条码主档，请输入条码规则进行动态解析！",
                                                       "0011022000003172", SubSystemType.BD));
                             }
-                            AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMeataData, billNo, ref exception);
+                            AnalysisBarCode(ctx, barcodeRule, billTypeName, ref ruleEnum, bkBarcode, barcode, doResult, mainFileFormMetaData, billNo, ref exception);
                             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(exception))
                             {
                                 errorMessage = string.Empty;
@@ -518,22 +471,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                     // from the suffix, or the winning dynamic rule.
                     barcodeRuleID = barcodeRule;
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    stepStop = DateTime.Now;
+                    ts = stepStop - stepStart;
                     Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 动态解析",
                         "8f32ef163bfa4be4", SubSystemType.SCM),
                             string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
 
-                    P1 = DateTime.Now;
+                    stepStart = DateTime.Now;
                     // 非主档解析成功的话，则将解析的结果回写到条码主档里面
                     if (ruleEnum == BarCodeExplainTypeEnum.Rule && !isExistInMainFile && doResult != null)
                     {
-                        Entity billEntity = mainFileFormMeataData.BusinessInfo.GetEntity("FBillHead");
+                        Entity billEntity = mainFileFormMetaData.BusinessInfo.GetEntity("FBillHead");
                         DynamicObject billHeadDO = new DynamicObject(billEntity.DynamicObjectType);
 
-                        foreach (var p in doResult.DynamicObjectType.Properties)
+                        foreach (DynamicProperty dyProp in doResult.DynamicObjectType.Properties)
                         {
-                            DynamicProperty dyProp = p;
                             object propValue = dyProp.GetValue(doResult);
                             if (propValue is Int32)
                             {
@@ -557,23 +509,23 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         service.SaveBarCodeMainFile(ctx, billHeadDO);
                     }
 
-                    P2 = DateTime.Now;
-                    ts = P2 - P1;
+                    stepStop = DateTime.Now;
+                    ts = stepStop - stepStart;
                     Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode 回写到条码主档",
                         "f28bc72a470b4966", SubSystemType.SCM),
                             string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
                 }
 
-                P1 = DateTime.Now;
+                stepStart = DateTime.Now;
 
                 // 加载动态对象中绑定的参考对象
-                IDBService service2 = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+                IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
                 DynamicObjectCollection objs = new DynamicObjectCollection(objType);
                 objs.Add(doResult);
-                service2.LoadReferenceObject(ctx, objs.ToArray(), objType, true);
+                dbService.LoadReferenceObject(ctx, objs.ToArray(), objType, true);
 
-                P2 = DateTime.Now;
-                ts = P2 - P1;
+                stepStop = DateTime.Now;
+                ts = stepStop - stepStart;
                 Logger.Info(ResManager.LoadKDString("BarCodeExplainService ExplainBarCode Load相关DynamicObject数据",
                     "9410ae5abbea42ca", SubSystemType.SCM),
                         string.Format(ResManager.LoadKDString("耗时：{0}秒{1}毫秒", "fbf96293b9284adf", SubSystemType.SCM), ts.Seconds, ts.Milliseconds));
@@ -621,9 +573,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             string strSQL = "SELECT FID FROM T_BD_BARCODERULE WHERE FNUMBER=@FNumber";
             SqlParam param = new SqlParam("@FNumber", KDDbType.String, ruleNumber);
             // Returns 0 when no rule has this number.
-            int barCodeRuleID = DBUtils.ExecuteScalar<int>(ctx, strSQL, 0, param);
-
-            return barCodeRuleID;
+            return DBUtils.ExecuteScalar<int>(ctx, strSQL, 0, param);
         }
 
         #region 根据条码规则解析
@@ -637,11 +587,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// <param name="bkBarcode">备份条码</param>
         /// <param name="barcode">条码</param>
         /// <param name="doResult">条码解析结果包</param>
-        /// <param name="mainFileFormMeataData">条码主档的FormMetadata</param>
+        /// <param name="mainFileFormMetaData">条码主档的FormMetadata</param>
         /// <param name="billNo">单据编号</param>
         /// <param name="msg">消息文本（ref）</param>
         private void AnalysisBarCode(Context ctx, long barcodeRule, string billTypeName, ref BarCodeExplainTypeEnum ruleEnum, string bkBarcode,
-            string barcode, DynamicObject doResult, FormMetadata mainFileFormMeataData, string billNo, ref string msg)
+            string barcode, DynamicObject doResult, FormMetadata mainFileFormMetaData, string billNo, ref string msg)
         {
             // 获取条码规则
             BarCodeCommonService commonService = new BarCodeCommonService();
@@ -691,7 +641,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 // rejected.
                 if (checkNum > 0)
                 {
-                    string endCode = Convert.ToString(bkBarcode.Substring(bkBarcode.Length - checkNum));
+                    string endCode = bkBarcode.Substring(bkBarcode.Length - checkNum);
                     bkBarcode = bkBarcode.Substring(0, bkBarcode.Length - checkNum);
                     if (StringUtils.IsNumeric(bkBarcode))
                     {
@@ -720,7 +670,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 {
                     try
                     {
-                        ExplainSplitBarCode(ctx, doResult, mainFileFormMeataData, splitBarCodes, barcode, billTypeName, billNo);
+                        ExplainSplitBarCode(ctx, doResult, mainFileFormMetaData, splitBarCodes, barcode, billTypeName, billNo);
                     }
                     catch (Exception ex)
                     {
@@ -759,9 +709,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             }
 
             // Sorted ascending by level so that lower levels are tried first by the caller.
-            Dictionary<string, long> resultDic = tmpDic.OrderBy(o => o.Value).ToDictionary(p => p.Key, o => o.Value);
-
-            return resultDic;
+            return tmpDic.OrderBy(o => o.Value).ToDictionary(p => p.Key, o => o.Value);
         }
 
         /// <summary>
@@ -776,8 +724,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                         T_BD_MATERIAL V2 ON V1.FMATERIALID=V2.FMATERIALID
                         Where  FMATCHINFO=@FMatchInfo";
             SqlParam param = new SqlParam("@FMatchInfo", KDDbType.String, itemBarCode);
-            string itemNumber = DBUtils.ExecuteScalar<string>(ctx, strSQL, string.Empty, param);
-            return Convert.ToString(itemNumber);
+            return DBUtils.ExecuteScalar<string>(ctx, strSQL, string.Empty, param);
         }
         #endregion
 
@@ -893,13 +840,13 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// 根据条码规则解析条码
         /// </summary>
         /// <param name="ctx">上下文</param>
-        /// <param name="doMaterial">条码解析的BarCodeRule数据包</param>
-        /// <param name="mainFileFormMeataData">条码主档的FormMetadata</param>
+        /// <param name="doResult">条码解析的BarCodeRule数据包</param>
+        /// <param name="mainFileFormMetaData">条码主档的FormMetadata</param>
         /// <param name="splitBarCodes">解析后的每段条码</param>
         /// <param name="barcode">条码</param>
         /// <param name="billTypeName">业务对象标识</param>
         /// <param name="billNo">单据编号</param>
-        private void ExplainSplitBarCode(Context ctx, DynamicObject doMaterial, FormMetadata mainFileFormMeataData, Dictionary<BarCodeRuleContent, string> splitBarCodes,
+        private void ExplainSplitBarCode(Context ctx, DynamicObject doResult, FormMetadata mainFileFormMetaData, Dictionary<BarCodeRuleContent, string> splitBarCodes,
             string barcode, string billTypeName, string billNo)
         {
             BarCodeCommonService commonService = new BarCodeCommonService();
@@ -922,9 +869,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                 // 对应条码属性名
                 DynamicObject propertyData = commonService.LoadBillData(ctx, "BD_BarCodeItem", barcodePropId).FirstOrDefault();
                 string fieldKey = Convert.ToString(propertyData["BarCodeFieldKey"]);
-                var fieldMetaData = mainFileFormMeataData.BusinessInfo.GetField(fieldKey);
+                var fieldMetaData = mainFileFormMetaData.BusinessInfo.GetField(fieldKey);
                 // An empty property name means the master file has no field for this item. Text,
-                // number and date items still write to doMaterial under that empty name.
+                // number and date items still write to doResult under that empty name.
                 string barcodePropName = fieldMetaData != null ? fieldMetaData.PropertyName : string.Empty;
 
                 switch (type)
@@ -945,11 +892,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
                             string baseDataFormId = (fieldMetaData as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField).LookUpObject.FormId;
 
-                            ExplainSplitBarCodeOfBaseData(ctx, doMaterial, splitCode, baseDataFormId, barcodePropName);
+                            ExplainSplitBarCodeOfBaseData(ctx, doResult, splitCode, baseDataFormId, barcodePropName);
                             // 序列号基础资料，需要解析其他属性
                             if (baseDataFormId.EqualsIgnoreCase("BD_OverASerialView"))
                             {
-                                ExplainSearialCode(ctx, mainFileFormMeataData, doMaterial, splitCode);
+                                ExplainSerialCode(ctx, mainFileFormMetaData, doResult, splitCode);
                             }
                             #endregion
                         }
@@ -969,7 +916,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             {
                                 // 获取单据字段对应值
                                 DynamicObject doBillSetting = GetPropertyBillSetting(propertyData, billTypeName);
-                                ExplainSplitBarCodeOfBill(type, doBillSetting, barcodeFormater, billTypeName, splitCode, barcodePropName, doBillInfo, doMaterial);
+                                ExplainSplitBarCodeOfBill(type, doBillSetting, barcodeFormater, billTypeName, splitCode, barcodePropName, doBillInfo, doResult);
                             }
                             #endregion
                         }
@@ -984,11 +931,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                             barcodeValue = Convert.ToString(barcodeFormater["FormatValue"]) == null ? "1" : Convert.ToString(barcodeFormater["FormatValue"]);
                             // Scales the segment by the format value, e.g. "250" with factor
                             // "0.01" gives "2.50".
-                            doMaterial[barcodePropName] = ConvertNumFormat(barcodeValue, splitCode);
+                            doResult[barcodePropName] = ConvertNumFormat(barcodeValue, splitCode);
                         }
                         else
                         {
-                            doMaterial[barcodePropName] = splitCode;
+                            doResult[barcodePropName] = splitCode;
                         }
                         break;
                     case BarCodePropertyTypeEnum.DATE:
@@ -1003,7 +950,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                                     // default "yyyyMMdd", e.g. "20240105". An empty segment leaves
                                     // the date unset.
                                     DateTime dateValue = DateTime.ParseExact(splitCode, barcodeValue, CultureInfo.CurrentCulture);
-                                    doMaterial[barcodePropName] = dateValue;
+                                    doResult[barcodePropName] = dateValue;
                                 }
                                 catch (FormatException)
                                 {
@@ -1077,8 +1024,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
                                                   "0011022000003176", SubSystemType.BD));
             }
             // 业务对象的单据编号
-            FormMetadata fileFormMeataData = (FormMetadata)MetaDataServiceHelper.Load(ctx, billTypeName);
-            Kingdee.BOS.Core.Metadata.FieldElement.Field billNoField = fileFormMeataData.BusinessInfo.GetBillNoField();
+            FormMetadata billFormMetaData = (FormMetadata)MetaDataServiceHelper.Load(ctx, billTypeName);
+            Kingdee.BOS.Core.Metadata.FieldElement.Field billNoField = billFormMetaData.BusinessInfo.GetBillNoField();
 
             // Quotes are doubled so the bill number can be embedded in the filter text.
             string strWhere = string.Format("{0} = '{1}' ", billNoField.Key, billNo.Replace("'", "''"));
@@ -1134,9 +1081,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         /// 解析序列号
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="doMaterial"></param>
+        /// <param name="doResult"></param>
         /// <param name="barcode"></param>
-        private void ExplainSearialCode(Context ctx, FormMetadata mainFileFormMeataData, DynamicObject doMaterial, string barcode)
+        private void ExplainSerialCode(Context ctx, FormMetadata mainFileFormMetaData, DynamicObject doResult, string barcode)
         {
             string str = @"SELECT T1.FMATERIALID, T2.FSUPPLYID,T2.FPRODUCEDEPTID,T2.FCUSTID,T2.FLOT,T2.FLOT_TEXT AS FLOTTEXT,
     T2.FAUXPROPID,T2.FSTOCKID,T2.FSTOCKLOCID,T2.FINPUTDATE,T2.FPRODUCEDATE
@@ -1164,76 +1111,76 @@ WHERE T1.FNUMBER = @barcode";
                 // 物料
                 if (fmaterialId > 0)
                 {
-                    doMaterial["MaterialId_Id"] = fmaterialId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FMaterialId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
+                    doResult["MaterialId_Id"] = fmaterialId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FMaterialId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, fmaterialId, fieldMeta.RefFormDynamicObjectType);
-                    doMaterial["MaterialId"] = doRefData;
+                    doResult["MaterialId"] = doRefData;
                 }
                 // 供应商
                 if (fsupplyId > 0)
                 {
-                    doMaterial["SupplierId_Id"] = fsupplyId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FSupplierId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
+                    doResult["SupplierId_Id"] = fsupplyId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FSupplierId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, fsupplyId, fieldMeta.RefFormDynamicObjectType);
-                    doMaterial["SupplierId"] = doRefData;
+                    doResult["SupplierId"] = doRefData;
                 }
                 // 客户
                 if (fcustId > 0)
                 {
-                    doMaterial["CustId_Id"] = fcustId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FCustId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
+                    doResult["CustId_Id"] = fcustId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FCustId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, fcustId, fieldMeta.RefFormDynamicObjectType);
-                    doMaterial["CustId"] = doRefData;
+                    doResult["CustId"] = doRefData;
                 }
                 // 批号
                 if (flotId > 0)
                 {
-                    doMaterial["Lot_Id"] = flotId;
-                    doMaterial["Lot_Text"] = flotText;
+                    doResult["Lot_Id"] = flotId;
+                    doResult["Lot_Text"] = flotText;
                 }
                 // 生产部门
                 if (fdeptId > 0)
                 {
-                    doMaterial["DeptId_Id"] = fdeptId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FDeptId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
+                    doResult["DeptId_Id"] = fdeptId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FDeptId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, fdeptId, fieldMeta.RefFormDynamicObjectType);
-                    doMaterial["DeptId"] = doRefData;
+                    doResult["DeptId"] = doRefData;
                 }
                 // 辅助属性
                 if (fauxpropId > 0)
                 {
-                    doMaterial["AuxPropId_Id"] = fauxpropId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FAuxPropId");
+                    doResult["AuxPropId_Id"] = fauxpropId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FAuxPropId");
                     DynamicObjectType propertyType = (DynamicObjectType)((IComplexProperty)fieldMeta.DynamicProperty).ComplexPropertyType;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, fauxpropId, propertyType);
-                    doMaterial["auxpropId"] = doRefData;
+                    doResult["auxpropId"] = doRefData;
                 }
                 // 仓库
                 if (stockId > 0)
                 {
-                    doMaterial["StockId_Id"] = stockId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FStockId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
+                    doResult["StockId_Id"] = stockId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FStockId") as Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, stockId, fieldMeta.RefFormDynamicObjectType);
-                    doMaterial["StockId"] = doRefData;
+                    doResult["StockId"] = doRefData;
                 }
                 // 仓位
                 if (stockLocId > 0)
                 {
-                    doMaterial["StockLocId_Id"] = stockLocId;
-                    var fieldMeta = mainFileFormMeataData.BusinessInfo.GetField("FStockLocId");
+                    doResult["StockLocId_Id"] = stockLocId;
+                    var fieldMeta = mainFileFormMetaData.BusinessInfo.GetField("FStockLocId");
                     DynamicObjectType propertyType = (DynamicObjectType)((IComplexProperty)fieldMeta.DynamicProperty).ComplexPropertyType;
                     DynamicObject doRefData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, stockLocId, propertyType);
-                    doMaterial["StockLocId"] = doRefData;
+                    doResult["StockLocId"] = doRefData;
                 }
                 // 入库日期
                 if (Kingdee.BOS.Util.DateTimeFormatUtils.IsValidDate(inputDate))
                 {
-                    doMaterial["StockDate"] = inputDate;
+                    doResult["StockDate"] = inputDate;
                 }
                 // 生产日期
                 if (Kingdee.BOS.Util.DateTimeFormatUtils.IsValidDate(producedDate))
                 {
-                    doMaterial["ProductionDate"] = producedDate;
+                    doResult["ProductionDate"] = producedDate;
                 }
             }
         }
@@ -1242,12 +1189,12 @@ WHERE T1.FNUMBER = @barcode";
         /// 解析基础资料字段属性
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="doMaterial"></param>
+        /// <param name="doResult"></param>
         /// <param name="propertyData"></param>
         /// <param name="splitCode"></param>
         /// <param name="barcodeProperty"></param>
         /// <param name="fieldPropName">字段属性名</param>
-        private static void ExplainSplitBarCodeOfBaseDataItem(Context ctx, DynamicObject doMaterial, DynamicObject propertyData,
+        private static void ExplainSplitBarCodeOfBaseDataItem(Context ctx, DynamicObject doResult, DynamicObject propertyData,
             string splitCode, DynamicObject barcodeProperty, string fieldPropName)
         {
             DynamicObject doBD = barcodeProperty["BaseData"] as DynamicObject;
@@ -1262,18 +1209,18 @@ WHERE T1.FNUMBER = @barcode";
                 .LoadFromCache(ctx, Convert.ToString(doBD["Number"]), null, filter).FirstOrDefault();
             if (doData != null)
             {
-                if (!fieldPropName.IsNullOrEmptyOrWhiteSpace() && doMaterial.DynamicObjectType.Properties.Contains(fieldPropName))
+                if (!fieldPropName.IsNullOrEmptyOrWhiteSpace() && doResult.DynamicObjectType.Properties.Contains(fieldPropName))
                 {
                     // 存储解析结果
-                    doMaterial[fieldPropName] = doData;
+                    doResult[fieldPropName] = doData;
                     // Reference fields also carry a "<name>_Id" key property, kept in step with
                     // the object.
-                    if (doMaterial[fieldPropName] is DynamicObject)
+                    if (doResult[fieldPropName] is DynamicObject)
                     {
                         string keyField = fieldPropName + "_Id";
-                        if (doMaterial.DynamicObjectType.Properties.Contains(keyField))
+                        if (doResult.DynamicObjectType.Properties.Contains(keyField))
                         {
-                            doMaterial[keyField] = doData["Id"];
+                            doResult[keyField] = doData["Id"];
                         }
                     }
                 }
@@ -1284,11 +1231,11 @@ WHERE T1.FNUMBER = @barcode";
         /// 解析基础资料
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="doMaterial"></param>
+        /// <param name="doResult"></param>
         /// <param name="splitCode"></param>
         /// <param name="baseDataType"></param>
         /// <param name="fieldPropName"></param>
-        private void ExplainSplitBarCodeOfBaseData(Context ctx, DynamicObject doMaterial, string splitCode,
+        private void ExplainSplitBarCodeOfBaseData(Context ctx, DynamicObject doResult, string splitCode,
             string baseDataType, string fieldPropName)
         {
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(splitCode)) return;
@@ -1328,22 +1275,22 @@ WHERE T1.FNUMBER = @barcode";
             DynamicObject doData = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadFromCache(ctx, baseDataType, null, filter).FirstOrDefault();
             if (doData != null)
             {
-                if (!fieldPropName.IsNullOrEmptyOrWhiteSpace() && doMaterial.DynamicObjectType.Properties.Contains(fieldPropName))
+                if (!fieldPropName.IsNullOrEmptyOrWhiteSpace() && doResult.DynamicObjectType.Properties.Contains(fieldPropName))
                 {
                     // 存储解析结果
-                    doMaterial[fieldPropName] = doData;
-                    if (doMaterial[fieldPropName] is DynamicObject)
+                    doResult[fieldPropName] = doData;
+                    if (doResult[fieldPropName] is DynamicObject)
                     {
                         string keyField = fieldPropName + "_Id";
-                        if (doMaterial.DynamicObjectType.Properties.Contains(keyField))
+                        if (doResult.DynamicObjectType.Properties.Contains(keyField))
                         {
-                            doMaterial[keyField] = doData["Id"];
+                            doResult[keyField] = doData["Id"];
                         }
                     }
                     // 批号增加解析文本
                     if (fieldPropName == "Lot")
                     {
-                        doMaterial[fieldPropName + "_Text"] = splitCode;
+                        doResult[fieldPropName + "_Text"] = splitCode;
                     }
                 }
             }
@@ -1360,16 +1307,16 @@ WHERE T1.FNUMBER = @barcode";
                 else
                 {
                     // 清空解析结果
-                    if (DynamicObjectUtils.Contains(doMaterial, fieldPropName) && DynamicObjectUtils.Contains(doMaterial, fieldPropName + "_Id"))
+                    if (DynamicObjectUtils.Contains(doResult, fieldPropName) && DynamicObjectUtils.Contains(doResult, fieldPropName + "_Id"))
                     {
                         if (fieldPropName == "Lot")
                         {
-                            doMaterial[fieldPropName + "_Text"] = splitCode;
+                            doResult[fieldPropName + "_Text"] = splitCode;
                         }
                         else
                         {
-                            doMaterial[fieldPropName] = null;
-                            doMaterial[fieldPropName + "_Id"] = 0;
+                            doResult[fieldPropName] = null;
+                            doResult[fieldPropName + "_Id"] = 0;
                         }
                     }
                 }
@@ -1386,16 +1333,15 @@ WHERE T1.FNUMBER = @barcode";
         /// <param name="splitCode"></param>
         /// <param name="barcodePropName"></param>
         /// <param name="doBillInfo"></param>
-        /// <param name="doMaterial"></param>
+        /// <param name="doResult"></param>
         private void ExplainSplitBarCodeOfBill(BarCodePropertyTypeEnum type, DynamicObject billSetting,
-            DynamicObject barcodeFormater, string billName, string splitCode, string barcodePropName, DynamicObject doBillInfo, DynamicObject doMaterial)
+            DynamicObject barcodeFormater, string billName, string splitCode, string barcodePropName, DynamicObject doBillInfo, DynamicObject doResult)
         {
             string fieldKey = Convert.ToString(billSetting["FieldKey"]);
             string curFieldKey = string.Empty;
             string singleFieldValue = string.Empty;
             bool isValid = false;
 
-            Type t = doBillInfo.GetType();
             foreach (DynamicProperty prop in doBillInfo.DynamicObjectType.Properties)
             {
                 // Takes the first property whose name occurs within the configured field key, so
@@ -1428,9 +1374,9 @@ WHERE T1.FNUMBER = @barcode";
             if (type == BarCodePropertyTypeEnum.F_MATCHBILL && isValid)
             {
                 // 存储解析结果
-                if (!barcodePropName.IsNullOrEmptyOrWhiteSpace() && doMaterial.DynamicObjectType.Properties.Contains(barcodePropName))
+                if (!barcodePropName.IsNullOrEmptyOrWhiteSpace() && doResult.DynamicObjectType.Properties.Contains(barcodePropName))
                 {
-                    doMaterial[barcodePropName] = splitCode;
+                    doResult[barcodePropName] = splitCode;
                 }
             }
         }
