@@ -55,13 +55,13 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         #region 自动编码生成
         public BarCodeCreateResult GetResultByCodeRule(Context ctx, BusinessInfo billInfo, long sRuleId, ExtendedDataEntity[] barCodeDataEntity)
         {
-            BarCodeCreateResult mm_result = new BarCodeCreateResult();
+            BarCodeCreateResult result = new BarCodeCreateResult();
             List<KeyValuePair<int, List<string>>> codeNumbers = new List<KeyValuePair<int, List<string>>>();
             List<KeyValuePair<int, Dictionary<string, List<string>>>> boxcodeNumbers = new List<KeyValuePair<int, Dictionary<string, List<string>>>>();
             List<KeyValuePair<int, DynamicObject[]>> boxdynamicObjects = null;
 
-            mm_result.AllDataRight = true;
-            mm_result.ErrInfo = string.Empty;
+            result.AllDataRight = true;
+            result.ErrInfo = string.Empty;
 
             // The rule context must be set first: LoadCodeRules, BuildCodeItem and IsMainComp all
             // read _context and _billInfo.
@@ -80,12 +80,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         LoadCodeRules(0,sRuleId);
                         if (_codeItems == null || _codeItems.Count() < 1)
                         {
-                            mm_result.AllDataRight = false;
-                            mm_result.ErrInfo = ResManager.LoadKDString("当前规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
+                            result.AllDataRight = false;
+                            result.ErrInfo = ResManager.LoadKDString("当前规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
                             // The empty-rule exit still completes the transaction; nothing has
                             // been written at that point.
                             tx.Complete();
-                            return mm_result;
+                            return result;
                         }
 
                         string strChkNum = string.Empty;
@@ -133,11 +133,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 var items = LoadCodeRules(1, barcoderuleId);
                                 if (items == null || items.Count() < 1)
                                 {
-                                    mm_result.AllDataRight = false;
-                                    mm_result.ErrInfo = ResManager.LoadKDString("当前规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
-                                    mm_result.CodeNumbers = new List<KeyValuePair<int, List<string>>>();
+                                    result.AllDataRight = false;
+                                    result.ErrInfo = ResManager.LoadKDString("当前规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
+                                    result.CodeNumbers = new List<KeyValuePair<int, List<string>>>();
                                     tx.Complete();
-                                    return mm_result;
+                                    return result;
                                 }
                                 GetCheckNum(ctx, barcoderuleId, 1);
                                 existedNumber = _ichecknumNew; existedIsRuleCode = _isRuleCodeNew; existedNumberRule = _sRuleNumberNew;
@@ -159,9 +159,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 CreateBarCodeNum(entity, _codeItems, out BarNumber);
                             }
                             //检验位处理
-                            foreach (string k in BarNumber)
+                            foreach (string number in BarNumber)
                             {
-                                var number = k;
                                 strChkNum = string.Empty;
                                 // A check digit is added only when the rule asks for one and the
                                 // code is purely numeric.
@@ -206,11 +205,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                     var items = LoadCodeRules(1, barcodeboxruleId);
                                     if (items == null || items.Count() < 1)
                                     {
-                                        mm_result.AllDataRight = false;
-                                        mm_result.ErrInfo = ResManager.LoadKDString("当前包装条码规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
-                                        mm_result.CodeNumbers = new List<KeyValuePair<int, List<string>>>();
+                                        result.AllDataRight = false;
+                                        result.ErrInfo = ResManager.LoadKDString("当前包装条码规则没有设置参与编码的属性项！", "0011022000003198", SubSystemType.BD);
+                                        result.CodeNumbers = new List<KeyValuePair<int, List<string>>>();
                                         tx.Complete();
-                                        return mm_result;
+                                        return result;
                                     }
                                     GetCheckNum(ctx, barcodeboxruleId, 2);
                                     existedNumber = _ichecknumBox; existedIsRuleCode = _isRuleCodeBox; existedNumberRule = _sRuleNumberBox;
@@ -224,9 +223,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                     CreateBarCodeNum(entity, items, out BoxBarNumber, true);
                                 }
 
-                                foreach (string k in BoxBarNumber)
+                                foreach (string number in BoxBarNumber)
                                 {
-                                    var number = k;
                                     strChkNum = string.Empty;
                                     if (existedNumber > 0 && commonService.isNumStr(number))
                                     {
@@ -269,9 +267,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             SaveBarCodeMainFiles_new(ctx, UpdateMainData_New2(doBarcodeCollSql));
                         }
                         tx.Complete();
-                        mm_result.CodeNumbers = codeNumbers;                  //获取生成的条码
-                        mm_result.BoxContrastNumbers = boxcodeNumbers;        //获取生成的箱码
-                        mm_result.ExistedNumbers = existedNumbers;     //条码已存在的
+                        result.CodeNumbers = codeNumbers;                  //获取生成的条码
+                        result.BoxContrastNumbers = boxcodeNumbers;        //获取生成的箱码
+                        result.ExistedNumbers = existedNumbers;     //条码已存在的
                     }
                     catch (Exception ex)
                     {
@@ -283,7 +281,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     }
                 }
             }
-            return mm_result;
+            return result;
         }
         /// <summary>
         /// 初始化规则信息
@@ -315,19 +313,19 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     if (type == 0)
                     {
                         _ichecknum = Convert.ToInt32(reader["FCHECKNUM"]);
-                        _isRuleCode = Convert.ToString(reader["FIsRuleCode"]).Equals("1") ? true : false;
+                        _isRuleCode = Convert.ToString(reader["FIsRuleCode"]).Equals("1");
                         _sRuleNumber = Convert.ToString(reader["FNUMBER"]);
                     }
                     else if (type == 1)
                     {
                         _ichecknumNew = Convert.ToInt32(reader["FCHECKNUM"]);
-                        _isRuleCodeNew = Convert.ToString(reader["FIsRuleCode"]).Equals("1") ? true : false;
+                        _isRuleCodeNew = Convert.ToString(reader["FIsRuleCode"]).Equals("1");
                         _sRuleNumberNew = Convert.ToString(reader["FNUMBER"]);
                     }
                     else
                     {
                         _ichecknumBox = Convert.ToInt32(reader["FCHECKNUM"]);
-                        _isRuleCodeBox = Convert.ToString(reader["FIsRuleCode"]).Equals("1") ? true : false;
+                        _isRuleCodeBox = Convert.ToString(reader["FIsRuleCode"]).Equals("1");
                         _sRuleNumberBox = Convert.ToString(reader["FNUMBER"]);
                     }
                 }
@@ -341,7 +339,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         private bool IsRuleCode(Context ctx, long ruleId)
         {
             string sql = string.Format(" SELECT FIsRuleCode FROM T_BD_BARCODERULE WHERE FID = {0} ", ruleId);
-            return DBUtils.ExecuteScalar<string>(ctx, sql, "0").Equals("1") ? true : false;           
+            return DBUtils.ExecuteScalar<string>(ctx, sql, "0").Equals("1");           
         }
         /// <summary>
         /// 加载编码规则
@@ -448,13 +446,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 case "NOWDATE":
                     // NOWDATE and DAYOFYEAR are fixed when the item is built, so every code made
                     // from this rule load carries the same value.
-                    var t = DateTime.Now;
-                    item = new ConstCodeItem(t.ToString(reader["FFORMATNUMBER"] is DBNull ? "" : reader["FFORMATNUMBER"].ToString()));
+                    item = new ConstCodeItem(DateTime.Now.ToString(reader["FFORMATNUMBER"] is DBNull ? "" : reader["FFORMATNUMBER"].ToString()));
                     break;
 
                 case "DAYOFYEAR":
-                    var t4 = DateTime.Now;
-                    int day = t4.DayOfYear;
+                    int day = DateTime.Now.DayOfYear;
                     item = new ConstCodeItem(day.ToString());
                     break;
 
@@ -686,11 +682,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             if (barcodes != null && barcodes.Count() > 0)
             {
                 // Keys are unique already; Distinct keeps the IN list to one entry per code.
-                var strIdList1 = ConvertList2String(barcodes.Distinct().ToList());
+                var strIdList = ConvertList2String(barcodes.Distinct().ToList());
 
-                string strSql1 = $@"
-                                        SELECT T.FBARCODE FROM T_BD_BARCODEMAIN T WHERE T.FBARCODE IN({strIdList1})";
-                using (IDataReader reader = DBUtils.ExecuteReader(_context, strSql1))
+                string strSql = $@"
+                                        SELECT T.FBARCODE FROM T_BD_BARCODEMAIN T WHERE T.FBARCODE IN({strIdList})";
+                using (IDataReader reader = DBUtils.ExecuteReader(_context, strSql))
                 {
                     while (reader.Read())
                     {
@@ -834,7 +830,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         var barcodeDy = doBarcodeColl.Where(p => p["BarCode"].ToString().Equals(dy["BarCode"]) && Convert.ToInt32(p["BarCodeRule_Id"]) == Convert.ToInt32(dy["BarCodeRule_Id"])).FirstOrDefault();
                         if (barcodeDy != null)
                         {
-                            foreach (var field in barcodeFileds)
+                            foreach (var field in barcodeFields)
                             {
                                 if (dy.DynamicObjectType.Properties.ContainsKey(field.PropertyName)
                                     && barcodeDy.DynamicObjectType.Properties.ContainsKey(field.PropertyName)
@@ -918,10 +914,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         /// <param name="printId"></param>
         /// <param name="entries"></param>
         /// <param name="printBarFields"></param>
-        /// <param name="scanFormMeataData"></param>
+        /// <param name="scanFormMetaData"></param>
         /// <param name="barcodepooltype"></param>
         /// <param name="barcodeFields"></param>
-        public void CreateBarCodePool(Context context, object printId, DynamicObject[] entries, List<Field> printBarFields, FormMetadata scanFormMeataData, DynamicObjectType barcodepooltype, List<Field> barcodeFields, string tableFields)
+        public void CreateBarCodePool(Context context, object printId, DynamicObject[] entries, List<Field> printBarFields, FormMetadata scanFormMetaData, DynamicObjectType barcodepooltype, List<Field> barcodeFields, string tableFields)
         {
             // Master-pool and dynamic-pool rows are written in one transaction, so a failure in
             // either leaves no pool rows for this print.
@@ -934,22 +930,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                         Logger.Info("BarCode CreateBarCodePool", ResManager.LoadKDString("生成打印条码池开始", "cd0969a39b09457e", SubSystemType.KDC), false);
 
                         //生成主档条码池
-                        var MainDt = entries.Where(p => (p["BarCodeRule"] != null) && ((DynamicObject)p["BarCodeRule"])["RuleType"].ToString().Equals("BitchMainComp")).ToList();
-                        if (MainDt.Count() > 0)
+                        var mainEntries = entries.Where(p => (p["BarCodeRule"] != null) && ((DynamicObject)p["BarCodeRule"])["RuleType"].ToString().Equals("BitchMainComp")).ToList();
+                        if (mainEntries.Count() > 0)
                         {
-                            int BarcodeCount = MainDt.Sum(p => Convert.ToInt32(p["PrintNumber"]));//打印总数量
+                            int barcodeCount = mainEntries.Sum(p => Convert.ToInt32(p["PrintNumber"]));//打印总数量
 
-                            IDBService okService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+                            IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
                             // Ids are reserved for the total PrintNumber across these entries.
                             // Entries skipped for a blank barcode leave their share unused.
-                            List<long> ids = okService.GetSequenceInt64(context, "T_BD_BARCODEPOOL", BarcodeCount).ToList();
+                            List<long> ids = dbService.GetSequenceInt64(context, "T_BD_BARCODEPOOL", barcodeCount).ToList();
 
                             int index = 0;
 
                             List<string> insertSql = new List<string>();
-                            foreach (var item in MainDt)
+                            foreach (var itemDy in mainEntries)
                             {
-                                var itemDy = item as DynamicObject;
                                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(itemDy["BarCode"]))
                                 {
                                     continue;
@@ -958,14 +953,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 var printNumber = Convert.ToInt32(itemDy["PrintNumber"]);
                                 for (var j = 0; j < printNumber; j++)
                                 {
-                                    var sb = new StringBuilder();
-                                    var itemId = (long)ids[index];
+                                    var itemId = ids[index];
                                     // One pool row per printed copy. FID and FMasterId share the
                                     // new id, and tableFields names the columns copied from the
                                     // master row with that barcode. If no master row matches, the
                                     // insert adds nothing.
-                                    sb.AppendFormat("insert into T_BD_BARCODEPOOL(FID,FMasterId,FPRINTID,{0}) select {1},{1},'{3}',{0} from T_BD_BARCODEMAIN where FBARCODE='{2}';",tableFields,itemId,EscapeSql(barcode),EscapeSql(printId));
-                                    insertSql.Add(sb.ToString());
+                                    insertSql.Add(string.Format("insert into T_BD_BARCODEPOOL(FID,FMasterId,FPRINTID,{0}) select {1},{1},'{3}',{0} from T_BD_BARCODEMAIN where FBARCODE='{2}';",tableFields,itemId,EscapeSql(barcode),EscapeSql(printId)));
                                     index++;
                                 }
                             }
@@ -980,13 +973,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
 
 
                         //生成动态条码池
-                        var DynamicDt = entries.Where(p => (p["BarCodeRule"] != null) && ((DynamicObject)p["BarCodeRule"])["RuleType"].ToString().Equals("DynamicExp")).ToList();
-                        if (DynamicDt.Count() > 0)
+                        var dynamicEntries = entries.Where(p => (p["BarCodeRule"] != null) && ((DynamicObject)p["BarCodeRule"])["RuleType"].ToString().Equals("DynamicExp")).ToList();
+                        if (dynamicEntries.Count() > 0)
                         {
                             List<DynamicObject> dylist = new List<DynamicObject>();
-                            foreach (var item in DynamicDt)
+                            foreach (var itemDy in dynamicEntries)
                             {
-                                var itemDy = item as DynamicObject;
                                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(itemDy["BarCode"]))
                                 {
                                     continue;
@@ -1018,7 +1010,6 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                                 if ((dicfields[data] as LotField).InputModel != LotField.Enum_InputModel.Text)
                                                 {
                                                     DynamicObject doLot = null;
-                                                    string Lot_Text = string.Empty;
                                                     if (dicfields[data].DynamicProperty.GetValue(itemDy) is DynamicObject)
                                                     {
                                                         doLot = (DynamicObject)dicfields[data].DynamicProperty.GetValue(itemDy);
@@ -1069,7 +1060,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                 // objects with no ids.
                                 dbService.AutoSetPrimaryKey(context, dylist.ToArray(), barcodepooltype);
                                 ISaveService saveService = Kingdee.BOS.App.ServiceHelper.GetService<ISaveService>();
-                                IOperationResult result = saveService.Save(context, scanFormMeataData.BusinessInfo, dylist.ToArray());
+                                IOperationResult result = saveService.Save(context, scanFormMetaData.BusinessInfo, dylist.ToArray());
                                 if (!result.IsSuccess)
                                 {
                                     SetErrInfo(result);
@@ -1111,21 +1102,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             // Loads the master-file form metadata and the bill's field list. GetMainData needs
             // both to map bill fields onto master columns.
             IMetaDataService metaService = Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>();
-            mainFileFormMeataData = (FormMetadata)metaService.Load(_context, "BD_BarCodeMainFile", true);
-            baseInfoEntity = mainFileFormMeataData.BusinessInfo.GetEntity("FBillHead");
+            mainFileFormMetaData = (FormMetadata)metaService.Load(_context, "BD_BarCodeMainFile", true);
+            baseInfoEntity = mainFileFormMetaData.BusinessInfo.GetEntity("FBillHead");
 
 
             dotype = baseInfoEntity.DynamicObjectType;
-            barcodeFileds = _billInfo.GetFieldList();
+            barcodeFields = _billInfo.GetFieldList();
             doBarcodeColl = new DynamicObjectCollection(dotype, null);
 
         }
         FlowNoCodeItem FlowItem = null;
-        private FormMetadata mainFileFormMeataData = null;
+        private FormMetadata mainFileFormMetaData = null;
         private Kingdee.BOS.Core.Metadata.EntityElement.Entity baseInfoEntity = null;
         private DynamicObjectType dotype = null;
         private DynamicObject doBarcode = null;
-        private List<Field> barcodeFileds = null;
+        private List<Field> barcodeFields = null;
         private DynamicObjectCollection doBarcodeColl = null;
         /// <summary>
         /// Queued SQL keyed by barcode. The first entry for a barcode wins in GetMainData, and the
@@ -1181,7 +1172,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 var packageBarCode = BoxCodeNumbers[i];
                 // Each box array is sized to the full coefficient. In a partly filled last box the
                 // unused slots stay null, and GetPackInfoSQL skips blank entries.
-                var packageBarCode2 = new string[Convert.ToInt32(boxcoefficient)];
+                var packedBarCodes = new string[Convert.ToInt32(boxcoefficient)];
                 var primaryEntrykeys = new long[Convert.ToInt32(boxcoefficient)];
                 // The last box takes whatever remains up to CodeNumberCount. Example: 10 codes,
                 // coefficient 3, box index 3 copies 10 - 9 = 1 code. Boxes beyond the codes stay
@@ -1189,15 +1180,15 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 int start = Math.Min(i * number, CodeNumberCount);
                 if (i == BoxCodeNumbers.Count() - 1)
                 {
-                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packageBarCode2, 0, CodeNumberCount - start);
+                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packedBarCodes, 0, CodeNumberCount - start);
                     Array.ConstrainedCopy(entryIds.ToArray(), start, primaryEntrykeys, 0, CodeNumberCount - start);
                 }
                 else
                 {
-                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packageBarCode2, 0, Math.Min(number, CodeNumberCount - start));
+                    Array.ConstrainedCopy(CodeNumbers.ToArray(), start, packedBarCodes, 0, Math.Min(number, CodeNumberCount - start));
                     Array.ConstrainedCopy(entryIds.ToArray(), start, primaryEntrykeys, 0, Math.Min(number, CodeNumberCount - start));
                 }
-                string sql = GetPackInfoSQL(ctx, entity, packageBarCode2.ToList(), packageBarCode, pks[i],primaryEntrykeys.ToList()).ToString();
+                string sql = GetPackInfoSQL(ctx, entity, packedBarCodes.ToList(), packageBarCode, pks[i],primaryEntrykeys.ToList()).ToString();
                 // If the box code already has a queued statement (its master-row insert from
                 // GetMainData), the packing SQL is appended so both run as one batch item.
                 if (doBarcodeCollSql.ContainsKey(packageBarCode))
@@ -1208,16 +1199,16 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 {
                     doBarcodeCollSql.Add(packageBarCode, sql);
                 }
-                boxCodeNumber.Add(packageBarCode, packageBarCode2.ToList());
+                boxCodeNumber.Add(packageBarCode, packedBarCodes.ToList());
             }
             // Codes beyond total box capacity stay unpacked under the empty key. Example: 3 boxes
             // × 3 = 9 slots for 10 codes leaves 1 loose code.
             if (CodeNumbers.Count() > boxcount)
             {
                 int count = CodeNumbers.Count() - boxcount;
-                var packageBarCode2 = new string[Convert.ToInt32(count)];
-                Array.ConstrainedCopy(CodeNumbers.ToArray(), boxcount, packageBarCode2, 0, count);
-                boxCodeNumber.Add("", packageBarCode2.ToList());
+                var looseBarCodes = new string[count];
+                Array.ConstrainedCopy(CodeNumbers.ToArray(), boxcount, looseBarCodes, 0, count);
+                boxCodeNumber.Add("", looseBarCodes.ToList());
             }
             return boxCodeNumber;
         }
@@ -1231,22 +1222,21 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         {
             try
             {
-                StringBuilder SqlBuilder = new StringBuilder(); //创建字符串
+                StringBuilder sqlBuilder = new StringBuilder(); //创建字符串
                 DatabaseType dtType = ctx.DatabaseType;
-                string strFullBarCodeNumber = ConvertList2String(ScanInfos);
                 string formID = "UN_Packaging";
                 long userID = ctx.UserId;
                 // SQL Server and other databases differ only in the current-time function,
                 // getdate() versus sysdate.
                 if (dtType == DatabaseType.MS_SQL_Server)
                 {
-                    SqlBuilder.AppendFormat(@"insert into t_UN_Packaging(FID,FFormID,FModifierID,FModifyDate,FCreatorID,FCreateDate,
+                    sqlBuilder.AppendFormat(@"insert into t_UN_Packaging(FID,FFormID,FModifierID,FModifyDate,FCreatorID,FCreateDate,
                             FPACKAGING) values ({0},'{1}',{2},getdate(),{3},getdate(),
                             '{4}');", pk, formID, userID, userID, EscapeSql(packageBarCode));
                 }
                 else
                 {
-                    SqlBuilder.AppendFormat(@"insert into t_UN_Packaging(FID,FFormID,FModifierID,FModifyDate,FCreatorID,FCreateDate,
+                    sqlBuilder.AppendFormat(@"insert into t_UN_Packaging(FID,FFormID,FModifierID,FModifyDate,FCreatorID,FCreateDate,
                             FPACKAGING) values ({0},'{1}',{2},sysdate,{3},sysdate,
                             '{4}');", pk, formID, userID, userID, EscapeSql(packageBarCode));
                 }
@@ -1262,11 +1252,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     lotId = Convert.ToInt64(dyItem["LOT_Id"]);
                     lotText = ObjectUtils.IsNullOrEmptyOrWhiteSpace(dyItem["LOT_TEXT"]) ? "" : Convert.ToString(dyItem["LOT_TEXT"]);
                 }
-                decimal quantity = 0;                
                 List<string> entryEntitys = new List<string>();
                 for (int i = 0; i < ScanInfos.Count; i++)
                 {
-                    string packEntryBarCode = Convert.ToString(ScanInfos[i]);                    
+                    string packEntryBarCode = ScanInfos[i];
                     if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(packEntryBarCode))
                     {
                         continue;
@@ -1274,19 +1263,18 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     // Each entry is written with quantity 0, so FSUMQTY computed by the closing
                     // update comes out 0 for these boxes.
                     decimal packEntryQty = 0;
-                    quantity = quantity + packEntryQty;
                     // Entry keys are indexed by the position in ScanInfos, not by a count of
                     // inserted rows. Skipped blanks therefore leave their reserved key unused.
                     long primaryEntrykey = primaryEntrykeys[i];
                     BarCodeSysParamsModel barCodeParams = BarCodeCommonServiceHelper.GetBarCodeBillSystemParameters(ctx, ctx.CurrentOrganizationInfo.ID, string.Empty);
-                    SqlBuilder.AppendFormat(@"insert into t_UN_PackagingEntry(FID,FEntryID,FENTRYBARCODE,FItemID,FAUXPROPID,FLOT,FLOT_TEXT,FQTY)
+                    sqlBuilder.AppendFormat(@"insert into t_UN_PackagingEntry(FID,FEntryID,FENTRYBARCODE,FItemID,FAUXPROPID,FLOT,FLOT_TEXT,FQTY)
                                         Values({0},{1},'{2}',{3},{4},{5},'{6}',{7});", pk, primaryEntrykey, EscapeSql(packEntryBarCode), materialId, auxPropId, lotId, EscapeSql(lotText), packEntryQty);
                 }
                 // Count and sum are read back from the entry table rather than tallied in code, so
                 // they match whatever entries the script actually inserted.
-                SqlBuilder.AppendFormat(@"update t_UN_Packaging set FENTRYCOUNT=(select count(1) from t_UN_PackagingEntry where t_UN_PackagingEntry.FID=t_UN_Packaging.FID),
+                sqlBuilder.AppendFormat(@"update t_UN_Packaging set FENTRYCOUNT=(select count(1) from t_UN_PackagingEntry where t_UN_PackagingEntry.FID=t_UN_Packaging.FID),
                                         FSUMQTY=(select sum(FQTY) from t_UN_PackagingEntry where t_UN_PackagingEntry.FID=t_UN_Packaging.FID) where FID={0};", pk);
-                return SqlBuilder;
+                return sqlBuilder;
             }
             catch (Exception ex)
             {
@@ -1310,7 +1298,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
 
             Dictionary<Field, Field> dic = new Dictionary<Field, Field>();
             string matchValue = string.Empty;
-            foreach (Field f in barcodeFileds)
+            foreach (Field f in barcodeFields)
             {
 
                 // Fields without a table are matched by Key, the rest by FieldName. A field is
@@ -1390,9 +1378,9 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                             // space when it is blank.
                             if (f is LotField && dy.GetDataEntityType().Properties.ContainsKey(f.PropertyName + "_Text"))
                             {
-                                var Lot_Text = (ObjectUtils.IsNullOrEmptyOrWhiteSpace(dy[f.PropertyName + "_Text"])) ? " " : (dy[f.PropertyName + "_Text"]).ToString();
+                                var lotText = (ObjectUtils.IsNullOrEmptyOrWhiteSpace(dy[f.PropertyName + "_Text"])) ? " " : (dy[f.PropertyName + "_Text"]).ToString();
                                 strFields.Add(dic[f].FieldName + "_TEXT");
-                                strValues.AppendFormat(",'{0}'", EscapeSql(Lot_Text));
+                                strValues.AppendFormat(",'{0}'", EscapeSql(lotText));
                             }
                         }
                     }
@@ -1444,8 +1432,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
 
                 }
             }
-            StringBuilder strFieldNames = new StringBuilder();
-            strFieldNames.Append(string.Join(",", strFields.ToList()));
+            string strFieldNames = string.Join(",", strFields);
 
             // One id per code is reserved, blanks included. Each code uses the id at its own
             // index, so skipped blanks leave gaps.
@@ -1457,7 +1444,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             //save the barcode number to the main bar code file         BD_BarCodeMainFile 
             for (int i = 0; i < CodeNumbers.Count(); i++)
             {
-                string dybarcodeStr = CodeNumbers[i].ToString();
+                string dybarcodeStr = CodeNumbers[i];
                 if (string.IsNullOrWhiteSpace(dybarcodeStr))
                 {
                     continue;
@@ -1489,13 +1476,13 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                     }
                 }
 
-                StringBuilder strSql = new StringBuilder( $"insert into T_BD_BARCODEMAIN({strFieldNames}) values({strValue});");
+                string strSql = $"insert into T_BD_BARCODEMAIN({strFieldNames}) values({strValue});";
 
                 // A barcode already queued keeps its first statement, so codes repeated within one
                 // run are inserted once.
                 if (!doBarcodeCollSql.ContainsKey(dybarcodeStr))
                 {
-                    doBarcodeCollSql.Add(dybarcodeStr, strSql.ToString());
+                    doBarcodeCollSql.Add(dybarcodeStr, strSql);
                 }
             }
             stepStop = DateTime.Now;
