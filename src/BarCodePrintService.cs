@@ -47,12 +47,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             // printers.
             if (!string.IsNullOrEmpty(defaultPrinter))
             {
-                EnumItem item_0 = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
-                item_0.EnumId = defaultPrinter;
-                item_0.Value = defaultPrinter;
-                item_0.Caption = new LocaleValue(defaultPrinter, ctx.UserLocale.LCID);
-                item_0.Seq = seq;
-                enumItems.Add(item_0);
+                EnumItem item = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
+                item.EnumId = defaultPrinter;
+                item.Value = defaultPrinter;
+                item.Caption = new LocaleValue(defaultPrinter, ctx.UserLocale.LCID);
+                item.Seq = seq;
+                enumItems.Add(item);
 
                 seq++;
             }
@@ -62,12 +62,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             {
                 if (defaultPrinter != printer)
                 {
-                    EnumItem item_1 = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
-                    item_1.EnumId = printer;
-                    item_1.Value = printer;
-                    item_1.Caption = new LocaleValue(printer, ctx.UserLocale.LCID);
-                    item_1.Seq = seq;
-                    enumItems.Add(item_1);
+                    EnumItem item = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
+                    item.EnumId = printer;
+                    item.Value = printer;
+                    item.Caption = new LocaleValue(printer, ctx.UserLocale.LCID);
+                    item.Seq = seq;
+                    enumItems.Add(item);
 
                     seq++;
                 }
@@ -148,8 +148,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             string strSql = @"SELECT FPRINTCOUNT FROM T_BD_BARCODEMAIN WHERE FBARCODE=@FBARCODE";
             // -1 is passed as the fallback, so a barcode with no row reads as -1, which keeps it
             // apart from a stored count of zero.
-            int printCount = DBUtils.ExecuteScalar<int>(ctx, strSql, -1, new SqlParam("@FBARCODE", KDDbType.String, barCode));
-            return printCount;
+            return DBUtils.ExecuteScalar<int>(ctx, strSql, -1, new SqlParam("@FBARCODE", KDDbType.String, barCode));
         }
 
         /// <summary>
@@ -163,8 +162,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core
         public DynamicObjectCollection IsPrintedBarCodes(Context ctx, string billNos, string itemIDs, string formID)
         {
             string strSql = string.Format(@"SELECT DISTINCT FBILLCODE,FMATERIALID FROM T_BD_BARCODEPRINTENTRYBILL WHERE FBILLCODE in('{0}') AND FMATERIALID in({1})", QuoteBillNos(billNos), ToIdList(itemIDs));
-            DynamicObjectCollection records = DBUtils.ExecuteDynamicObject(ctx, strSql);
-            return records;
+            return DBUtils.ExecuteDynamicObject(ctx, strSql);
         }
 
         private static string QuoteBillNos(string billNos)
@@ -220,9 +218,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             if (lId == -1)
             {
                 IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
-                IEnumerable<long> ids = dbService.GetSequenceInt64(ctx, "T_BD_BARCODEPRINTADDRESS", 1);
-                long iD = ids.FirstOrDefault<long>();
-                sql = string.Format("insert into T_BD_BARCODEPRINTADDRESS(FID,FUSERID,FORGID,FPRINTADDRESS,FIP) values ({0},{1},{2},@FPRINTADDRESS,@FIP);", iD, userId, orgId);
+                long id = dbService.GetSequenceInt64(ctx, "T_BD_BARCODEPRINTADDRESS", 1).FirstOrDefault();
+                sql = string.Format("insert into T_BD_BARCODEPRINTADDRESS(FID,FUSERID,FORGID,FPRINTADDRESS,FIP) values ({0},{1},{2},@FPRINTADDRESS,@FIP);", id, userId, orgId);
                 sqlParams.Add(new SqlParam("@FPRINTADDRESS", KDDbType.String, printAddress));
                 sqlParams.Add(new SqlParam("@FIP", KDDbType.String, ip));
             }

@@ -52,8 +52,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 {
                     // The same key is looked up on the master-data form, so the rule field key
                     // must also exist there; otherwise srcValueField stays null.
-                    Field srcField = form.BusinessInfo.GetField(billFieldKey);
-                    srcValueField = srcField;
+                    srcValueField = form.BusinessInfo.GetField(billFieldKey);
                 }
             }
         }
@@ -84,12 +83,12 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 return rst;
             }
             //直接从原始基础资料动态对象中取值，再从基础资料动态对象中取生成条码用的字段对应值
-            DynamicObject sementic = BarCodeCommonService.GetFieldValueFromEntity(baseDataField, rowData.DataEntity) as DynamicObject;
+            DynamicObject baseData = BarCodeCommonService.GetFieldValueFromEntity(baseDataField, rowData.DataEntity) as DynamicObject;
             // A row with no referenced record, or a form without the matching field, returns false
             // with a null value.
-            if (sementic != null && srcValueField != null)
+            if (baseData != null && srcValueField != null)
             {
-                oriValue = BarCodeCommonService.GetItemValueFromBaseData(srcValueField, sementic);
+                oriValue = BarCodeCommonService.GetItemValueFromBaseData(srcValueField, baseData);
                 // A value that is only whitespace counts as not found even though oriValue keeps
                 // it.
                 if (oriValue != null && !string.IsNullOrWhiteSpace(oriValue.ToString()))

@@ -500,8 +500,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 FormMetadata sourceBillMetadata = service.Load(Context, _sourceTypeId, true) as FormMetadata;
                 if (sourceBillMetadata != null)
                 {
-                    Field srcItemCodeField = sourceBillMetadata.BusinessInfo.GetField("FNumber");
-                    srcValueField = srcItemCodeField;
+                    srcValueField = sourceBillMetadata.BusinessInfo.GetField("FNumber");
                 }
             }
         }
@@ -578,8 +577,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 // Assistant data codes always come from the shared assistant-data select form,
                 // whatever form the field looks up. If that form fails to load, this line throws.
                 FormMetadata sourceBillMetadata = service.Load(Context, "BOS_ASSISTANTDATA_SELECT", true) as FormMetadata;
-                Field srcItemCodeField = sourceBillMetadata.BusinessInfo.GetField("FNumber");
-                srcValueField = srcItemCodeField;
+                srcValueField = sourceBillMetadata.BusinessInfo.GetField("FNumber");
             }
         }
         /// <summary>

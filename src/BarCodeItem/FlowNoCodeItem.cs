@@ -96,10 +96,10 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
             using (KDTransactionScope scope = new KDTransactionScope(System.Transactions.TransactionScopeOption.Required))
             {
                 Int64 initSeed = (count == 1) ? Seed : Seed + (count - 1) * Increment;//初始开始值
-                Int64 incerment = count * Increment;
+                Int64 increment = count * Increment;
                 DBUtils.Execute(
                     Context,
-                    string.Format(strSqlBuilder.ToString(), this.CodeRuleId, initSeed, incerment),
+                    string.Format(strSqlBuilder.ToString(), this.CodeRuleId, initSeed, increment),
                     paramList);
                 strSqlBuilder.Clear();
                 strSqlBuilder.Append("SELECT FNUMMAX FROM T_BD_BARCODEFLOWNUM WHERE ");

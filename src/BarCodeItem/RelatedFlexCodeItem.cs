@@ -237,8 +237,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 {
                     // Dictionary.Add throws if two active rows share a flex number.
                     Fields.Add(
-                    read[string.Format("FKey")].ToString(),
-                    read[string.Format("FlexValue")].ToString());
+                    read["FKey"].ToString(),
+                    read["FlexValue"].ToString());
                 }
                 read.Close();
             }
