@@ -344,6 +344,7 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                                           , Entity linkEntry, List<Field> targetFieldInfo, DynamicObject sourcebill, List<Dictionary<string, string>> srcList, string strRecordId)
         {
             var FSrcBillId = sourcebill["Id"].ToString();
+            var FSrcBillNo = sourcebill["Number"].ToString();
             DynamicObject[] targetBill = null;
             if (isCheck)
             {
